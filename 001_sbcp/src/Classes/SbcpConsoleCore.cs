@@ -1,14 +1,11 @@
-using GalteZa.DLCoreEngineCo;
 using System;
 using System.Linq;
 using System.IO;
 using System.Reflection;
 using GalteZa;
 using GalteZa.DLCoreEngineCs.Common;
-using GalteZa.DLCoreEngineCs.Monitors;
 using GalteZa.Common;
 using SuperBulkCopy.Classes;
-using SuperBulkCopy.Monitoring;
 
 namespace sbcp.Classes
 {

@@ -57,15 +57,16 @@ namespace SuperBulkCopy.Classes
         public bool PauseAtTheEnd { get; set; }
 
         /// <summary>
-        /// True when any parsed key contains "/fakenewversion"; the value is ignored and a null
-        /// list gives false.
+        /// True when any parsed key contains "fakenewversion" (keys carry no switch); the value is
+        /// ignored. Args are parsed first when they were not yet.
         /// </summary>
         public bool IsFakeNewVersion()
         {
             var result = false;
+            ApplyArgumentsToSettings();
             if (ArgsAsKvList != null)
             {
-                foreach (var unused in ArgsAsKvList.Where(st => st.Key.Contains("/fakenewversion")))
+                foreach (var unused in ArgsAsKvList.Where(st => st.Key.ToLower().Contains("fakenewversion")))
                 {
                     result = true;
                 }

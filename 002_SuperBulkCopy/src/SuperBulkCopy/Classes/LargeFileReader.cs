@@ -8,7 +8,9 @@ namespace SuperBulkCopy.Classes
         public long BackgroundBufferSize { get; set; } = 16 * 1024 * 1024; // 16 MB
         public string CurrentBuffer { get; private set; } = "";
         public long FileSize { get; set; } // Size of the file we've opened
-        public double RelativePositionInFile { get; set; } // Position in the file as a percentage. Not reliable
+        public double RelativePositionInFile { get; set; } // Position in the file as a fraction of its size
+        public int BytesRead { get; private set; } // Bytes the last Read took from the file
+        private readonly System.Text.Decoder _decoder = new System.Text.UTF8Encoding(true).GetDecoder(); // Keeps a character split at a chunk edge for the next Read
 
         public LargeFileReader(string filename)
         {
@@ -36,8 +38,6 @@ namespace SuperBulkCopy.Classes
 
             using (System.IO.FileStream fs = System.IO.File.OpenRead(Filename))
             {
-                System.Text.Encoding encoding = new System.Text.UTF8Encoding(true);
-
                 if (Offset > 0 && fs.CanSeek)
                 {
                     fs.Seek(Offset, System.IO.SeekOrigin.Begin);
@@ -45,16 +45,15 @@ namespace SuperBulkCopy.Classes
 
                 var b = new byte[InstantBufferSize];
 
-                int bytesRead = fs.Read(b, 0, b.Length);
-                // A multi-byte character split at either chunk edge decodes as replacement
-                // characters.
-                CurrentBuffer = encoding.GetString(b, 0, bytesRead);
+                BytesRead = fs.Read(b, 0, b.Length);
+                // The decoder holds back the bytes of a multi-byte character cut at the chunk's
+                // end and completes it on the next Read, which continues at Offset + BytesRead.
+                var chars = new char[_decoder.GetCharCount(b, 0, BytesRead)];
+                CurrentBuffer = new string(chars, 0, _decoder.GetChars(b, 0, BytesRead, chars, 0));
             }
 
-            // Uses the requested chunk size, not bytesRead, so it overshoots near the end: with
-            // Offset 0, a chunk of 8192 and a 4096-byte file this gives 2.0. An empty or missing
-            // file leaves FileSize 0 and gives infinity.
-            RelativePositionInFile = ((Offset + InstantBufferSize) / (FileSize * 1.0));
+            // An empty or missing file leaves FileSize 0 and gives NaN or infinity.
+            RelativePositionInFile = ((Offset + BytesRead) / (FileSize * 1.0));
         }
     }
 }

@@ -1,0 +1,94 @@
+// Stand-in for the maker's environment and updater libraries (DLEnvironmentPathControl, DLUpdater): the
+// user's Path in HKCU\Environment (Mono keeps it in its registry files) and the upgrade XML check.
+// Not the maker's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Win32;
+
+namespace GalteZa.Common
+{
+    public class DLEnvironmentPathControl
+    {
+        private const string EnvironmentKey = "Environment";
+
+        public DLEnvironmentPathControl()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(EnvironmentKey))
+            {
+                Folders = ((key?.GetValue("Path") as string) ?? "").Split(';').ToList();
+            }
+        }
+
+        public List<string> Folders { get; private set; }
+
+        public void AddFolderToPath(string folder)
+        {
+            Folders.Add(folder);
+        }
+
+        public void RemoveFolderFromPath(string folder)
+        {
+            Folders.RemoveAll(f => string.Equals(f.TrimEnd('\\', '/'), folder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Drops empty and repeated entries.</summary>
+        public void CleanupPath()
+        {
+            Folders = Folders.Where(f => f.Trim() != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        public void WritePath()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(EnvironmentKey))
+            {
+                key.SetValue("Path", string.Join(";", Folders));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The upgrade XML, read from a file or a URL: &lt;Upgrade&gt;&lt;Version&gt;1.2.0.0&lt;/Version&gt;&lt;/Upgrade&gt;
+    /// </summary>
+    public class DLUpdater
+    {
+        public DLUpdater(string currentVersion)
+        {
+            CurrentVersion = currentVersion;
+        }
+
+        public string CurrentVersion { get; set; }
+
+        public string AvailableVersion { get; private set; }
+
+        public DLLogger MyLogger { get; set; }
+
+        public string xmlHttpPath { get; set; }
+
+        public bool LoadUpgradeXML()
+        {
+            try
+            {
+                AvailableVersion = XDocument.Load(xmlHttpPath).Root.Element("Version").Value;
+                return true;
+            }
+            catch (Exception e)
+            {
+                MyLogger?.Write("Could not load the upgrade XML " + xmlHttpPath + ": " + e.Message, "DLUpdater", DLLogger.LogSeverity_Enum.Warning);
+                return false;
+            }
+        }
+
+        public bool IsUpdateRequired()
+        {
+            return FullVersion(AvailableVersion) > FullVersion(CurrentVersion);
+        }
+
+        private static Version FullVersion(string text)
+        {
+            var version = new Version(text);
+            return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+        }
+    }
+}

@@ -1,0 +1,92 @@
+namespace Tests
+{
+    using System;
+    using System.Data;
+    using System.Data.SqlClient;
+    using System.Linq;
+    using GalteZa;
+    using GalteZa.Common;
+    using Xunit;
+
+    public class PackerTests
+    {
+        private static DLDataTablePacker Packer(string file, string port)
+        {
+            return new DLDataTablePacker
+            {
+                Pw = new DLProjectWrapper(new DLLogger(DLLogger.LogDataType_Enum.Text)),
+                SqlConnectionSettings = new SQLLibConnectionSettings { Server_Address = "127.0.0.1," + port, Database_Name = "sbcp", User_Name = "sa", User_Password = "sa" },
+                OutputFile = file,
+            };
+        }
+
+        [Fact]
+        public void BacksUpAQueryRestoresItIntoANewTableAndPreviewsItWithoutAServer()
+        {
+            var port = Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433";
+            var sql = new SqlLib { ConnectionString = TestSupport.SqlConnectionString };
+            sql.ExecuteCommand("DROP TABLE [Stock]", true);
+            sql.ExecuteCommand("CREATE TABLE [Stock] ([Id] INT NOT NULL, [Name] NVARCHAR(50) NULL, [Price] FLOAT NULL, [InStock] BIT NULL, [Added] DATETIME NULL)", false);
+            using (var connection = new SqlConnection(TestSupport.SqlConnectionString))
+            {
+                connection.Open();
+                for (var id = 1; id <= 5; id++)
+                {
+                    var insert = new SqlCommand("INSERT INTO [Stock] ([Id], [Name], [Price], [InStock], [Added]) VALUES (@id, @name, @price, @inStock, @added)", connection);
+                    insert.Parameters.AddWithValue("@id", id);
+                    insert.Parameters.AddWithValue("@name", "Café " + id);
+                    insert.Parameters.AddWithValue("@price", id * 1.5);
+                    insert.Parameters.AddWithValue("@inStock", id % 2 == 0);
+                    insert.Parameters.AddWithValue("@added", new DateTime(2026, 1, id, 10, 30, 0));
+                    insert.ExecuteNonQuery();
+                }
+            }
+
+            var file = TestSupport.NewFile("stock.sbk", "");
+            using (var backup = Packer(file, port))
+            {
+                backup.SqlQuery = "SELECT * FROM [Stock]";
+                backup.SqlToFileAsync().Wait();
+                Assert.Equal("", backup.SqlToFileLastMessage);
+            }
+
+            using (var restore = Packer(file, port))
+            {
+                restore.OutputTable = "StockRestored";
+                Assert.True(restore.FileToSql());
+            }
+
+            var original = TestSupport.Select("Stock");
+            var restored = TestSupport.Select("StockRestored");
+            Assert.Equal(original.Columns.Cast<DataColumn>().Select(c => c.ColumnName + c.DataType), restored.Columns.Cast<DataColumn>().Select(c => c.ColumnName + c.DataType));
+            Assert.Equal(TestSupport.Rows(original), TestSupport.Rows(restored));
+
+            using (var preview = Packer(file, "1"))
+            {
+                preview.PreviewMode = true;
+                Assert.True(preview.FileToSql());
+                Assert.Equal(TestSupport.Rows(original), TestSupport.Rows(preview.PreviewDataTable));
+            }
+        }
+
+        [Fact]
+        public void ExportsADataTableToPostgreSql()
+        {
+            var postgreSql = $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("SBCP_PG_PORT") ?? "5432"};Username=postgres;Database=postgres";
+            var sql = new SqlLib { ConnectionString = postgreSql };
+            sql.ExecuteCommand("DROP TABLE IF EXISTS exported_people; CREATE TABLE exported_people (name text, city text)", false);
+            var table = new DataTable("exported_people");
+            table.Columns.Add("name");
+            table.Columns.Add("city");
+            table.Rows.Add("Zoë", "Genève");
+            table.Rows.Add("O'Brien", "Cork");
+
+            using (var packer = new DLDataTablePacker { Pw = new DLProjectWrapper(new DLLogger(DLLogger.LogDataType_Enum.Text)) })
+            {
+                Assert.Equal(2, packer.ExportMemoryDataTableToServerPostgreSql(table, overwriteConnectionString: postgreSql));
+            }
+
+            Assert.Equal("O'Brien|Cork\nZoë|Genève", TestSupport.Rows(sql.OpenDataTable("SELECT * FROM exported_people ORDER BY name")));
+        }
+    }
+}
