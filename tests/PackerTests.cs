@@ -4,6 +4,7 @@ namespace Tests
     using System.Data;
     using System.Data.SqlClient;
     using System.Linq;
+    using System.Threading.Tasks;
     using GalteZa;
     using GalteZa.Common;
     using Xunit;
@@ -21,7 +22,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BacksUpAQueryRestoresItIntoANewTableAndPreviewsItWithoutAServer()
+        public async Task BacksUpAQueryRestoresItIntoANewTableAndPreviewsItWithoutAServer()
         {
             var port = Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433";
             var sql = new SqlLib { ConnectionString = TestSupport.SqlConnectionString };
@@ -46,7 +47,7 @@ namespace Tests
             using (var backup = Packer(file, port))
             {
                 backup.SqlQuery = "SELECT * FROM [Stock]";
-                backup.SqlToFileAsync().Wait();
+                await backup.SqlToFileAsync();
                 Assert.Equal("", backup.SqlToFileLastMessage);
             }
 

@@ -1,183 +1,161 @@
 // Stand-in for Microsoft SQL Server used for this project's runs and tests: a small TDS server, not the real thing.
-// This file: the few statements understood, each parsed into an action run later against the tables.
+// The few statements understood, each run on the tables as soon as it is parsed.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
+using System.Text.RegularExpressions;
+using static Engine;
 
 class Tok
 {
-    public char K;   // w word, q [quoted] name, s string, n number, v @variable, p punctuation, e end
+    public char K;   // kind, as in Rx; e for the end
     public string S = "";
     public int Pos, End;
 }
 
 class Parser
 {
+    // Tokens by kind (s string, q [name], n number, v @variable, w word, p punctuation); blanks and comments have none.
+    static readonly Regex Rx = new Regex(@"\s+|--[^\n]*|/\*.*?\*/|N?'(?<s>(?:[^']|'')*)'|\[(?<q>(?:[^\]]|\]\])*)\]|(?<n>(?:\d+\.?\d*|\.\d+)(?:e[-+]?\d+)?)|(?<v>@[\w@#$]*)|(?<w>[\w#$]+)|(?<p>.)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
     static readonly string[] Starts = { "SELECT", "INSERT", "CREATE", "DROP", "ALTER", "DELETE", "SET", "EXEC", "EXECUTE" };
     readonly List<Tok> toks;
+    readonly Tds t;
     readonly string sql;
-    readonly Session s;
-    int pos;
+    readonly bool rpc;
+    int pos, st;
+    bool done;
 
-    public Parser(string sql, Session s)
+    Parser(Tds t, string sql, bool rpc)
     {
-        this.sql = sql;
-        this.s = s;
+        (this.t, this.sql, this.rpc) = (t, sql, rpc);
         toks = Lex(sql);
     }
 
+    public static List<Tok> Lex(string sql)
+    {
+        var l = new List<Tok>();
+        foreach (Match m in Rx.Matches(sql))
+        {
+            char k = "sqnvwp".FirstOrDefault(g => m.Groups[g.ToString()].Success);
+            if (k != 0)
+                l.Add(new Tok { K = k, Pos = m.Index, End = m.Index + m.Length, S = m.Groups[k.ToString()].Value.Replace(k == 's' ? "''" : "]]", k == 's' ? "'" : "]") });
+        }
+        l.Add(new Tok { K = 'e', Pos = sql.Length });
+        return l;
+    }
+
+    // A batch, or the statement of sp_executesql; statements before an error stay done.
+    public static void Run(Tds t, string sql, bool rpc)
+    {
+        t.InProc = rpc;
+        var p = new Parser(t, sql, rpc);
+        try
+        {
+            lock (Tables)
+            {
+                while (p.P.K != 'e')
+                    p.Statement();
+            }
+            if (rpc || !p.done)
+                t.Token(rpc ? 0xFE : 0xFD, 0, 0, 0);
+        }
+        catch (SqlError e)
+        {
+            t.Error(e.Number, e.Message);
+            t.Token(rpc ? 0xFE : 0xFD, 2, 0, 0);
+        }
+    }
+
     Tok P => toks[pos];
-    bool Is(string x) => P.K != 'q' && P.K != 's' && string.Equals(P.S, x, StringComparison.OrdinalIgnoreCase);
-    static void Fail() => throw new SqlError(102, "syntax");
+    bool Is(string x) => P.K != 'q' && P.K != 's' && Eq(P.S, x);
+    string Ident() => P.K == 'w' || P.K == 'q' ? toks[pos++].S : throw Bad();
+    Tok Take(char k) => P.K == k ? toks[pos++] : throw Bad();
+    long Long() => (Accept("-") ? -1 : 1) * long.Parse(Take('n').S, CultureInfo.InvariantCulture);
+
+    // Not understood: the statement (from st to the next ";") is named.
+    Exception Bad() => new SqlError(102, "The SQL Server stand-in does not support this statement: " + sql[toks[st].Pos..toks.Skip(st + 1).First(x => x.K == 'e' || x.S == ";" && x.K == 'p').Pos].Trim());
 
     bool Accept(string x)
     {
-        if (!Is(x))
-        {
-            return false;
-        }
-        pos++;
-        return true;
+        bool b = Is(x);
+        pos += b ? 1 : 0;
+        return b;
     }
 
     void Expect(string x)
     {
         if (!Accept(x))
-        {
-            Fail();
-        }
+            throw Bad();
     }
 
-    Tok Take(char k)
-    {
-        if (P.K != k)
-        {
-            Fail();
-        }
-        return toks[pos++];
-    }
-
-    string Ident() => P.K == 'w' || P.K == 'q' ? toks[pos++].S : throw new SqlError(102, "syntax");
-
-    // A name that may be dbo.-qualified or [bracketed]: its last part.
+    // A name, maybe dbo.-qualified or [bracketed]: its last part.
     string Name()
     {
         string n = Ident();
         while (Accept("."))
         {
-            while (Accept("."))
-            {
-            }
+            Accept(".");
             n = Ident();
         }
         return n;
     }
 
-    long Long()
+    // After a statement: the end, ";" or another statement.
+    void End()
     {
-        bool neg = Accept("-");
-        long v = long.Parse(Take('n').S, CultureInfo.InvariantCulture);
-        return neg ? -v : v;
+        if (P.K != 'e' && !Is(";") && !Starts.Any(Is))
+            throw Bad();
     }
 
-    public List<Action<Tds>> Batch()
+    void Done(long count, int cmd)
     {
-        var list = new List<Action<Tds>>();
-        while (P.K != 'e')
+        while (Accept(";"))
         {
-            if (Accept(";"))
-            {
-                continue;
-            }
-            int st = pos;
-            try
-            {
-                list.Add(Statement());
-                if (P.K != 'e' && !Is(";") && !Starts.Any(Is))
-                {
-                    Fail();
-                }
-            }
-            catch (SqlError e) when (e.Number == 102)
-            {
-                int end = toks.FindIndex(st, x => x.K == 'e' || x.K == 'p' && x.S == ";");
-                string text = sql.Substring(toks[st].Pos, toks[end].Pos - toks[st].Pos).Trim();
-                throw new SqlError(102, "The SQL Server stand-in does not support this statement: " + text);
-            }
         }
-        return list;
+        t.More = rpc || P.K != 'e';
+        t.Done(count, cmd);
+        done = true;
     }
 
-    Action<Tds> Statement()
+    void Statement()
     {
+        st = pos;
+        if (Accept(";"))
+            return;
         if (Accept("SELECT"))
+            Select();
+        else if (Accept("INSERT"))
+            Insert();
+        else if (Accept("ALTER"))
+            Alter();
+        else if (Accept("EXEC") || Accept("EXECUTE"))
+            Exec();
+        else if (Accept("CREATE"))
+            Create();
+        else if (Accept("DROP") && Accept("TABLE") || Accept("DELETE") && (Accept("FROM") || true))
         {
-            return Select();
+            var tb = Find(Name());
+            End();
+            bool drop = Eq(toks[st].S, "DROP");
+            Done(drop ? -1 : tb.Rows.Count, drop ? 0 : 0xC4);
+            if (drop)
+                Tables.Remove(tb.Name);
+            tb.Rows.Clear();
         }
-        if (Accept("CREATE"))
+        else
         {
-            Expect("TABLE");
-            return Create();
+            Expect("SET");
+            bool fmt = Accept("FMTONLY") ? true : Accept("NO_BROWSETABLE") ? false : throw Bad();
+            bool on = Accept("ON") ? true : Accept("OFF") ? false : throw Bad();
+            End();
+            t.FmtOnly = fmt ? on : t.FmtOnly;
+            Done(-1, 0);
         }
-        if (Accept("DROP"))
-        {
-            Expect("TABLE");
-            string n = Name();
-            return t =>
-            {
-                Engine.Tables.Remove(Engine.Find(n).Name);
-                t.Done(-1, 0);
-            };
-        }
-        if (Accept("ALTER"))
-        {
-            return Alter();
-        }
-        if (Accept("INSERT"))
-        {
-            return Accept("BULK") ? Bulk() : Insert();
-        }
-        if (Accept("DELETE"))
-        {
-            Accept("FROM");
-            string n = Name();
-            return t =>
-            {
-                var tb = Engine.Find(n);
-                int c = tb.Rows.Count;
-                tb.Rows.Clear();
-                t.Done(c, 0xC4);
-            };
-        }
-        if (Accept("SET"))
-        {
-            bool fmt = Accept("FMTONLY");
-            if (!fmt)
-            {
-                Expect("NO_BROWSETABLE");
-            }
-            bool on = Accept("ON");
-            if (!on)
-            {
-                Expect("OFF");
-            }
-            return t =>
-            {
-                s.FmtOnly = fmt ? on : s.FmtOnly;
-                t.Done(-1, 0);
-            };
-        }
-        if (Accept("EXEC") || Accept("EXECUTE"))
-        {
-            return Exec();
-        }
-        Fail();
-        return null;
     }
 
-    Action<Tds> Select()
+    // SELECT [TOP n] * | columns FROM t, or SELECT of values only.
+    void Select()
     {
         long top = -1;
         if (Accept("TOP"))
@@ -185,144 +163,89 @@ class Parser
             bool par = Accept("(");
             top = Long();
             if (par)
-            {
                 Expect(")");
-            }
         }
-        var metas = new List<Column>();
-        var vals = new List<Func<object>>();
-        var cols = new List<(string Name, string As)>();
+        var vals = new List<object>();
+        var names = new List<string>();
         bool star = Accept("*");
         while (!star)
         {
-            var f = Expr(out var m, out var c);
-            string alias = Accept("AS") ? Ident() : null;
-            if (f == null)
-            {
-                cols.Add((c, alias ?? c));
-            }
-            else
-            {
-                metas.Add(m.As(alias ?? ""));
-                vals.Add(f);
-            }
+            vals.Add(Expr(out var c));
+            names.Add(c);
             if (!Accept(","))
-            {
                 break;
-            }
         }
-        if (Accept("FROM"))
+        bool values = names.Count > 0 && names.All(c => c == null);
+        if (!values && (names.Contains(null) || !Accept("FROM")))
+            throw Bad();
+        if (!values)
         {
-            if (vals.Count > 0)
-            {
-                Fail();
-            }
-            string n = Name();
-            return t =>
-            {
-                var tb = Engine.Find(n);
-                var idx = star ? Enumerable.Range(0, tb.Columns.Count).ToArray() : cols.Select(c => Engine.Index(tb, c.Name)).ToArray();
-                var outc = star ? tb.Columns : cols.Select((c, i) => tb.Columns[idx[i]].As(c.As)).ToList();
-                t.ColMeta(outc);
-                int k = 0;
-                for (; !s.FmtOnly && k < tb.Rows.Count && (top < 0 || k < top); k++)
-                {
-                    t.Row(outc, idx.Select(i => tb.Rows[k][i]).ToArray());
-                }
-                t.Done(s.FmtOnly ? -1 : k, 0xC1);
-            };
+            var tb = Find(Name());
+            End();
+            var idx = star ? Enumerable.Range(0, tb.Columns.Count).ToArray() : names.Select(c => Index(tb, c)).ToArray();
+            var cols = idx.Select(i => tb.Columns[i]).ToList();
+            t.ColMeta(cols);
+            int k = 0;
+            for (; !t.FmtOnly && k < tb.Rows.Count && (top < 0 || k < top); k++)
+                t.Row(cols, idx.Select(i => tb.Rows[k][i]).ToArray());
+            Done(t.FmtOnly ? -1 : k, 0xC1);
+            return;
         }
-        if (star || cols.Count > 0)
+        End();
+        var metas = vals.Select(v => new Column
         {
-            Fail();
-        }
-        return t =>
-        {
-            t.ColMeta(metas);
-            if (!s.FmtOnly)
-            {
-                t.Row(metas, vals.Select(f => f()).ToArray());
-            }
-            t.Done(s.FmtOnly ? -1 : 1, 0xC1);
-        };
+            Type = v switch { long => SqlType.BigInt, double => SqlType.Float, DateTime => SqlType.DateTime, string => SqlType.NVarChar, _ => SqlType.Int },
+            Length = v is string x && x.Length <= 4000 ? Math.Max(1, x.Length) : -1,
+        }).ToList();
+        t.ColMeta(metas);
+        if (!t.FmtOnly)
+            t.Row(metas, vals.ToArray());
+        Done(t.FmtOnly ? -1 : 1, 0xC1);
     }
 
-    // A value: literal, NULL, @@VERSION, @@TRANCOUNT, GETDATE(), NEWID(), OBJECT_ID('name'); or else a column name (returns null).
-    Func<object> Expr(out Column meta, out string col)
+    // A value (literal, NULL, @@VERSION, @@TRANCOUNT, GETDATE(), OBJECT_ID('t')), or else a column name.
+    object Expr(out string col)
     {
-        meta = new Column();
         col = null;
-        if (P.K == 's')
-        {
-            string v = toks[pos++].S;
-            meta.Length = v.Length > 4000 ? -1 : Math.Max(1, v.Length);
-            meta.Type = SqlType.NVarChar;
-            return () => v;
-        }
         bool neg = Accept("-");
         if (P.K == 'n')
         {
             string x = (neg ? "-" : "") + toks[pos++].S;
-            object v = x.IndexOfAny(new[] { '.', 'e', 'E' }) >= 0 ? double.Parse(x, CultureInfo.InvariantCulture) : long.Parse(x, CultureInfo.InvariantCulture);
-            v = v is long l && l == (int)l ? (int)l : v;
-            meta.Type = v is int ? SqlType.Int : v is long ? SqlType.BigInt : SqlType.Float;
-            return () => v;
+            return long.TryParse(x, out long l) ? (l == (int)l ? (object)(int)l : l) : double.Parse(x, CultureInfo.InvariantCulture);
         }
         if (neg)
-        {
-            Fail();
-        }
-        if (Accept("NULL") || Accept("@@TRANCOUNT"))
-        {
-            bool nul = toks[pos - 1].S.Length == 4;
-            return () => nul ? null : 0;
-        }
+            throw Bad();
+        if (P.K == 's')
+            return toks[pos++].S;
+        if (Accept("NULL"))
+            return null;
         if (Accept("@@VERSION"))
+            return Engine.Version;
+        if (Accept("@@TRANCOUNT"))
+            return 0;
+        if (Is("GETDATE") && toks[pos + 1].S == "(")
         {
-            meta.Type = SqlType.NVarChar;
-            meta.Length = Engine.Version.Length;
-            return () => Engine.Version;
-        }
-        if (Call("GETDATE"))
-        {
-            meta.Type = SqlType.DateTime;
-            return () => DateTime.Now;
-        }
-        if (Call("NEWID"))
-        {
-            meta.Type = SqlType.Guid;
-            return () => Guid.NewGuid();
+            pos += 2;
+            Expect(")");
+            return DateTime.Now;
         }
         if (Accept("OBJECT_ID"))
         {
             Expect("(");
             string n = LastPart(Take('s').S);
-            if (Accept(","))
-            {
-                Take('s');
-            }
             Expect(")");
-            return () => Engine.Tables.TryGetValue(n, out var tb) ? tb.Id : null;
+            return Tables.TryGetValue(n, out var tb) ? tb.Id : null;
         }
         col = Name();
         return null;
     }
 
-    bool Call(string f)
-    {
-        if (!Is(f) || toks[pos + 1].S != "(")
-        {
-            return false;
-        }
-        pos += 2;
-        Expect(")");
-        return true;
-    }
-
     public static string LastPart(string s) => Lex(s).LastOrDefault(x => x.K == 'w' || x.K == 'q')?.S ?? "";
 
-    Action<Tds> Create()
+    // CREATE TABLE t (c type [NOT NULL] [IDENTITY[(seed, step)]] [PRIMARY KEY], ... [, PRIMARY KEY (c, ...)])
+    void Create()
     {
+        Expect("TABLE");
         string n = Name();
         var cols = new List<Column>();
         var keys = new List<string>();
@@ -330,42 +253,24 @@ class Parser
         do
         {
             if (Accept("CONSTRAINT"))
-            {
                 Ident();
-            }
             if (Accept("PRIMARY"))
             {
-                Expect("KEY");
-                if (!Accept("CLUSTERED"))
-                {
-                    Accept("NONCLUSTERED");
-                }
+                Key();
                 Expect("(");
                 do
-                {
                     keys.Add(Ident());
-                    if (!Accept("ASC"))
-                    {
-                        Accept("DESC");
-                    }
-                }
                 while (Accept(","));
                 Expect(")");
                 continue;
             }
             var c = new Column { Name = Ident() };
             TypeOf(c);
-            while (true)
+            for (bool more = true; more;)
             {
-                if (Accept("NOT"))
+                if (Accept("IDENTITY"))
                 {
-                    Expect("NULL");
-                    c.Nullable = false;
-                }
-                else if (Accept("IDENTITY"))
-                {
-                    c.Identity = true;
-                    c.Nullable = false;
+                    (c.Identity, c.Nullable) = (true, false);
                     if (Accept("("))
                     {
                         c.Seed = Long();
@@ -376,52 +281,37 @@ class Parser
                 }
                 else if (Accept("PRIMARY"))
                 {
-                    Expect("KEY");
-                    if (!Accept("CLUSTERED"))
-                    {
-                        Accept("NONCLUSTERED");
-                    }
-                    c.Key = true;
+                    Key();
+                    keys.Add(c.Name);
+                }
+                else if (Accept("NOT"))
+                {
+                    Expect("NULL");
                     c.Nullable = false;
                 }
-                else if (Accept("CONSTRAINT"))
-                {
-                    Ident();
-                }
-                else if (!Accept("NULL"))
-                {
-                    break;
-                }
+                else
+                    more = Accept("NULL");
             }
             cols.Add(c);
         }
         while (Accept(","));
         Expect(")");
-        return t =>
-        {
-            if (Engine.Tables.ContainsKey(n))
-            {
-                throw new SqlError(2714, $"There is already an object named '{n}' in the database.");
-            }
-            var tb = new Table { Name = n, Columns = cols };
-            foreach (var c in cols)
-            {
-                c.Next = c.Seed;
-                if (cols.Count(x => x.Name.Equals(c.Name, StringComparison.OrdinalIgnoreCase)) > 1)
-                {
-                    throw new SqlError(2705, $"Column names in each table must be unique. Column name '{c.Name}' in table '{n}' is specified more than once.");
-                }
-            }
-            foreach (var k in keys)
-            {
-                var c = tb.Columns[Engine.Index(tb, k)];
-                c.Key = true;
-                c.Nullable = false;
-            }
-            tb.Id = Engine.NextId++;
-            Engine.Tables[n] = tb;
-            t.Done(-1, 0);
-        };
+        End();
+        if (Tables.ContainsKey(n))
+            throw new SqlError(2714, $"There is already an object named '{n}' in the database.");
+        var tb = new Table { Name = n, Columns = cols, Id = NextId++ };
+        foreach (var c in keys.Select(k => cols[Index(tb, k)]))
+            (c.Key, c.Nullable) = (true, false);
+        cols.ForEach(c => c.Next = c.Seed);
+        Tables[n] = tb;
+        Done(-1, 0);
+    }
+
+    void Key()
+    {
+        Expect("KEY");
+        if (!Accept("CLUSTERED"))
+            Accept("NONCLUSTERED");
     }
 
     void TypeOf(Column c)
@@ -432,265 +322,122 @@ class Parser
         {
             len = Accept("MAX") ? -1 : (int)Long();
             if (Accept(","))
-            {
                 Long();
-            }
             Expect(")");
         }
         c.Type = ty switch
         {
             "INT" or "SMALLINT" or "TINYINT" => SqlType.Int,
             "BIGINT" => SqlType.BigInt,
-            "FLOAT" or "REAL" or "DECIMAL" or "NUMERIC" or "MONEY" or "SMALLMONEY" => SqlType.Float,
+            "FLOAT" or "REAL" or "DECIMAL" or "NUMERIC" or "MONEY" => SqlType.Float,
             "BIT" => SqlType.Bit,
             "DATETIME" or "DATE" or "DATETIME2" or "SMALLDATETIME" => SqlType.DateTime,
             "NVARCHAR" or "VARCHAR" or "NCHAR" or "CHAR" or "TEXT" or "NTEXT" => SqlType.NVarChar,
             "UNIQUEIDENTIFIER" => SqlType.Guid,
-            _ => throw new SqlError(2715, $"Column '{c.Name}': cannot find data type {ty} (the SQL Server stand-in knows only a few types)."),
+            _ => throw new SqlError(2715, $"Column '{c.Name}': the stand-in does not know the data type {ty}."),
         };
         c.Length = c.Type != SqlType.NVarChar || ty.EndsWith("TEXT") || len > 4000 ? -1 : len;
     }
 
-    Action<Tds> Alter()
+    // ALTER TABLE t ALTER COLUMN c type [NOT NULL]: all stored values are converted, or none.
+    void Alter()
     {
         Expect("TABLE");
-        string n = Name();
+        var tb = Find(Name());
         Expect("ALTER");
         Expect("COLUMN");
         var nc = new Column { Name = Ident() };
         TypeOf(nc);
-        if (Accept("NOT"))
-        {
-            Expect("NULL");
-            nc.Nullable = false;
-        }
-        else
-        {
-            Accept("NULL");
-        }
-        return t =>
-        {
-            var tb = Engine.Find(n);
-            int i = Engine.Index(tb, nc.Name);
-            var vals = tb.Rows.Select(r => Engine.Conv(r[i], nc)).ToList();
-            if (!nc.Nullable && vals.Contains(null))
-            {
-                throw new SqlError(515, $"Cannot insert the value NULL into column '{nc.Name}', table '{tb.Name}'; column does not allow nulls. UPDATE fails.");
-            }
-            var c = tb.Columns[i];
-            c.Type = nc.Type;
-            c.Length = nc.Length;
-            c.Nullable = nc.Nullable;
-            for (int k = 0; k < vals.Count; k++)
-            {
-                tb.Rows[k][i] = vals[k];
-            }
-            t.Done(-1, 0);
-        };
+        nc.Nullable = !Accept("NOT");
+        if (!Accept("NULL") && !nc.Nullable)
+            throw Bad();
+        End();
+        int i = Index(tb, nc.Name);
+        var vals = tb.Rows.Select(r => Conv(r[i], nc)).ToList();
+        if (!nc.Nullable && vals.Contains(null))
+            throw new SqlError(515, $"Cannot insert the value NULL into column '{nc.Name}', table '{tb.Name}'.");
+        var c = tb.Columns[i];
+        (c.Type, c.Length, c.Nullable) = (nc.Type, nc.Length, nc.Nullable);
+        for (int k = 0; k < vals.Count; k++)
+            tb.Rows[k][i] = vals[k];
+        Done(-1, 0);
     }
 
-    Action<Tds> Insert()
+    // INSERT [INTO] t [(columns)] VALUES (...)[, (...)], or "insert bulk t (...) with (...)".
+    void Insert()
     {
-        Accept("INTO");
-        string n = Name();
-        List<string> names = null;
+        bool bulk = Accept("BULK");
+        if (!bulk)
+            Accept("INTO");
+        var tb = Find(Name());
+        var cols = tb.Columns;
+        var map = Enumerable.Range(0, cols.Count).Where(i => !cols[i].Identity).ToArray();
+        if (bulk)
+        {
+            Skip();
+            if (Accept("WITH"))
+                Skip();
+            End();
+            t.BulkTable = tb.Name;
+            Done(-1, 0);
+            return;
+        }
         if (Accept("("))
         {
-            names = new List<string>();
+            var names = new List<string>();
             do
-            {
                 names.Add(Ident());
-            }
             while (Accept(","));
             Expect(")");
+            map = names.Select(x => Index(tb, x)).ToArray();
         }
         Expect("VALUES");
-        var rows = new List<List<Func<object>>>();
+        var rows = new List<object[]>();
         do
         {
             Expect("(");
-            var row = new List<Func<object>>();
+            var vals = new List<object>();
             do
             {
-                row.Add(Expr(out _, out _) ?? throw new SqlError(102, "syntax"));
+                vals.Add(Expr(out string c));
+                if (c != null)
+                    throw Bad();
             }
             while (Accept(","));
             Expect(")");
-            rows.Add(row);
+            if (vals.Count != map.Length)
+                throw new SqlError(110, "The numbers of values and of columns in the INSERT differ.");
+            rows.Add(new object[cols.Count]);
+            for (int j = 0; j < map.Length; j++)
+                rows[^1][map[j]] = Conv(vals[j], cols[map[j]]);
         }
         while (Accept(","));
-        return t =>
-        {
-            var tb = Engine.Find(n);
-            var cols = tb.Columns;
-            var map = names == null ? Enumerable.Range(0, cols.Count).Where(i => !cols[i].Identity).ToArray() : names.Select(x => Engine.Index(tb, x)).ToArray();
-            if (map.Any(i => cols[i].Identity))
-            {
-                throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{tb.Name}' when IDENTITY_INSERT is set to OFF.");
-            }
-            var add = new List<object[]>();
-            foreach (var vals in rows)
-            {
-                if (vals.Count != map.Length)
-                {
-                    throw new SqlError(110, "The number of values in the VALUES clause must match the number of columns specified in the INSERT statement.");
-                }
-                var r = new object[cols.Count];
-                for (int i = 0; i < map.Length; i++)
-                {
-                    r[map[i]] = Engine.Conv(vals[i](), cols[map[i]]);
-                }
-                add.Add(r);
-            }
-            Engine.Add(tb, add);
-            t.Done(add.Count, 0xC3);
-        };
-    }
-
-    // "insert bulk t (...) with (...)" from SqlBulkCopy: the rows follow in a BulkLoad message.
-    Action<Tds> Bulk()
-    {
-        string n = Name();
-        Skip();
-        if (Accept("WITH"))
-        {
-            Skip();
-        }
-        return t =>
-        {
-            Engine.Find(n);
-            s.BulkTable = n;
-            t.Done(-1, 0);
-        };
+        End();
+        if (map.Any(i => cols[i].Identity))
+            throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{tb.Name}'.");
+        Add(tb, rows);
+        Done(rows.Count, 0xC3);
     }
 
     void Skip()
     {
         Expect("(");
         for (int d = 1; d > 0; pos++)
-        {
-            if (P.K == 'e')
-            {
-                Fail();
-            }
-            d += Is("(") ? 1 : Is(")") ? -1 : 0;
-        }
+            d += P.K == 'e' ? throw Bad() : Is("(") ? 1 : Is(")") ? -1 : 0;
     }
 
-    // Only "exec ..sp_tablecollations_100 N'table'", which SqlBulkCopy sends: one row per column, collation_name 4th.
-    Action<Tds> Exec()
+    // Only "exec ..sp_tablecollations_100 N't'" of SqlBulkCopy, which reads the 4th column.
+    void Exec()
     {
         string proc = "";
         while (P.K != 's' && P.K != 'e')
-        {
             proc = toks[pos++].S;
-        }
-        if (!proc.StartsWith("sp_tablecollations", StringComparison.OrdinalIgnoreCase))
-        {
-            Fail();
-        }
-        string n = LastPart(Take('s').S);
-        return t =>
-        {
-            var tb = Engine.Find(n);
-            var cols = new List<Column>
-            {
-                new Column { Name = "colid", Type = SqlType.Int },
-                new Column { Name = "name", Type = SqlType.NVarChar, Length = 128 },
-                new Column { Name = "tds_collation", Type = SqlType.NVarChar, Length = 5 },
-                new Column { Name = "collation_name", Type = SqlType.NVarChar, Length = 128 },
-            };
-            t.ColMeta(cols);
-            for (int i = 0; i < tb.Columns.Count; i++)
-            {
-                var c = tb.Columns[i];
-                t.Row(cols, new object[] { i + 1, c.Name, null, c.Type == SqlType.NVarChar ? "SQL_Latin1_General_CP1_CI_AS" : null });
-            }
-            t.Done(tb.Columns.Count, 0xC1);
-        };
-    }
-
-    public static List<Tok> Lex(string s)
-    {
-        var l = new List<Tok>();
-        for (int i = 0; ;)
-        {
-            while (i < s.Length && char.IsWhiteSpace(s[i]))
-            {
-                i++;
-            }
-            if (i + 1 < s.Length && (s[i] == '-' && s[i + 1] == '-' || s[i] == '/' && s[i + 1] == '*'))
-            {
-                int e = s[i] == '-' ? s.IndexOf('\n', i) : s.IndexOf("*/", i + 2) + 1;
-                i = e <= 0 ? s.Length : e + 1;
-                continue;
-            }
-            var k = new Tok { Pos = i, K = 'p' };
-            l.Add(k);
-            if (i >= s.Length)
-            {
-                k.K = 'e';
-                k.End = i;
-                return l;
-            }
-            char c = s[i];
-            if ((c == 'N' || c == 'n') && i + 1 < s.Length && s[i + 1] == '\'')
-            {
-                c = s[++i];
-            }
-            int st = i;
-            if (c == '\'' || c == '[' || c == '"')
-            {
-                k.K = c == '\'' ? 's' : 'q';
-                char close = c == '[' ? ']' : c;
-                var sb = new StringBuilder();
-                for (i++; ; i++)
-                {
-                    if (i >= s.Length)
-                    {
-                        throw new SqlError(105, "Unclosed quotation mark after the character string '" + sb + "'.");
-                    }
-                    if (s[i] == close && !(i + 1 < s.Length && s[i + 1] == close && ++i > 0))
-                    {
-                        break;
-                    }
-                    sb.Append(s[i]);
-                }
-                i++;
-                k.S = sb.ToString();
-            }
-            else if (char.IsDigit(c) || c == '.' && i + 1 < s.Length && char.IsDigit(s[i + 1]))
-            {
-                k.K = 'n';
-                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.'))
-                {
-                    i++;
-                }
-                if (i < s.Length && (s[i] == 'e' || s[i] == 'E'))
-                {
-                    i += i + 1 < s.Length && (s[i + 1] == '+' || s[i + 1] == '-') ? 2 : 1;
-                    while (i < s.Length && char.IsDigit(s[i]))
-                    {
-                        i++;
-                    }
-                }
-                k.S = s.Substring(st, i - st);
-            }
-            else if (char.IsLetter(c) || c == '_' || c == '@' || c == '#')
-            {
-                k.K = c == '@' ? 'v' : 'w';
-                while (i < s.Length && (char.IsLetterOrDigit(s[i]) || "_@#$".IndexOf(s[i]) >= 0))
-                {
-                    i++;
-                }
-                k.S = s.Substring(st, i - st);
-            }
-            else
-            {
-                k.S = c.ToString();
-                i++;
-            }
-            k.End = i;
-        }
+        var tb = Eq(proc, "sp_tablecollations_100") ? Find(LastPart(Take('s').S)) : throw Bad();
+        End();
+        var cols = new[] { "colid", "name", "tds_collation", "collation_name" }.Select(x => new Column { Name = x, Type = x == "colid" ? SqlType.Int : SqlType.NVarChar, Length = 128 }).ToList();
+        t.ColMeta(cols);
+        for (int i = 0; i < tb.Columns.Count; i++)
+            t.Row(cols, new object[] { i + 1, tb.Columns[i].Name, null, tb.Columns[i].Type == SqlType.NVarChar ? "SQL_Latin1_General_CP1_CI_AS" : null });
+        Done(tb.Columns.Count, 0xC1);
     }
 }

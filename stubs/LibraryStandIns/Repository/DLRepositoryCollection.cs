@@ -25,7 +25,6 @@ namespace UCRepository.GalteZaRepository.Repository
 
     public class DLRepositoryCollection
     {
-        /// <summary>The repository tables and their columns.</summary>
         public static readonly Dictionary<string, string> Tables = new Dictionary<string, string>
         {
             ["RepositoryGroups"] = "(GroupName NVARCHAR(200))",
@@ -61,81 +60,49 @@ namespace UCRepository.GalteZaRepository.Repository
             {
                 using (var connection = Open())
                 {
-                    using (var reader = new SqlCommand("SELECT GroupName FROM RepositoryGroups", connection).ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            groups.Add(reader[0] as string ?? "");
-                        }
-                    }
-
-                    using (var reader = new SqlCommand("SELECT ServerName, ServerAddress, GroupName, UserName, UserPassword FROM RepositoryServers", connection).ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            servers.Add(new DLRepositoryServer
-                            {
-                                Name = reader[0] as string ?? "",
-                                Address = reader[1] as string ?? "",
-                                Group = reader[2] as string ?? "",
-                                User = reader[3] as string ?? "",
-                                Password = reader[4] as string ?? "",
-                            });
-                        }
-                    }
+                    groups = Read(connection, "SELECT GroupName FROM RepositoryGroups").Select(r => r[0]).ToList();
+                    servers = Read(connection, "SELECT ServerName, ServerAddress, GroupName, UserName, UserPassword FROM RepositoryServers")
+                        .Select(r => new DLRepositoryServer { Name = r[0], Address = r[1], Group = r[2], User = r[3], Password = r[4] }).ToList();
                 }
             }
 
-            Groups = groups;
-            Servers = servers;
             MyLogger?.Write($"{groups.Count} groups, {servers.Count} servers", "Repository");
-            Changed?.Invoke(this, EventArgs.Empty);
+            Publish(groups, servers);
         }
 
         public DLRepositoryServer FindServer(string name)
         {
-            return Servers.FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            return Servers.FirstOrDefault(s => Same(s.Name, name));
         }
 
         /// <summary>Adds a group, or renames existingName (and moves its servers) when given.</summary>
         public void SaveGroup(string existingName, string name)
         {
             name = (name ?? "").Trim();
-            if (name == "")
+            var groups = Groups.Where(g => !Same(g, existingName)).ToList();
+            if (name == "" || groups.Any(g => Same(g, name)))
             {
-                throw new ArgumentException("A group needs a name.");
-            }
-
-            var groups = Groups.Where(g => !g.Equals(existingName ?? "", StringComparison.OrdinalIgnoreCase)).ToList();
-            if (groups.Contains(name, StringComparer.OrdinalIgnoreCase))
-            {
-                throw new ArgumentException($"The group {name} already exists.");
+                throw new ArgumentException(name == "" ? "A group needs a name." : $"The group {name} already exists.");
             }
 
             groups.Add(name);
-            var servers = Servers.Select(s => s.Group.Equals(existingName ?? "", StringComparison.OrdinalIgnoreCase)
-                ? new DLRepositoryServer { Name = s.Name, Address = s.Address, Group = name, User = s.User, Password = s.Password }
-                : s).ToList();
+            var servers = Servers.Select(s => !Same(s.Group, existingName) ? s
+                : new DLRepositoryServer { Name = s.Name, Address = s.Address, Group = name, User = s.User, Password = s.Password }).ToList();
             Save(groups, servers);
         }
 
-        /// <summary>Adds a server, or replaces existingName with it when given.</summary>
+        /// <summary>Adds a server, or replaces existingName with it when given; a new group is added too.</summary>
         public void SaveServer(string existingName, DLRepositoryServer server)
         {
-            if (server.Name.Trim() == "" || server.Address.Trim() == "")
+            var servers = Servers.Where(s => !Same(s.Name, existingName)).ToList();
+            if (server.Name == "" || server.Address == "" || servers.Any(s => Same(s.Name, server.Name)))
             {
-                throw new ArgumentException("A server needs a name and an address.");
-            }
-
-            var servers = Servers.Where(s => !s.Name.Equals(existingName ?? "", StringComparison.OrdinalIgnoreCase)).ToList();
-            if (servers.Any(s => s.Name.Equals(server.Name, StringComparison.OrdinalIgnoreCase)))
-            {
-                throw new ArgumentException($"The server {server.Name} already exists.");
+                throw new ArgumentException(server.Name == "" || server.Address == "" ? "A server needs a name and an address." : $"The server {server.Name} already exists.");
             }
 
             servers.Add(server);
             var groups = Groups.ToList();
-            if (server.Group != "" && !groups.Contains(server.Group, StringComparer.OrdinalIgnoreCase))
+            if (server.Group != "" && !groups.Any(g => Same(g, server.Group)))
             {
                 groups.Add(server.Group);
             }
@@ -149,6 +116,11 @@ namespace UCRepository.GalteZaRepository.Repository
             return server == null ? null : new SQLLibConnectionSettings { Server_Address = server.Address, User_Name = server.User, User_Password = server.Password };
         }
 
+        private static bool Same(string a, string b)
+        {
+            return string.Equals(a ?? "", b ?? "", StringComparison.OrdinalIgnoreCase);
+        }
+
         private void Save(List<string> groups, List<DLRepositoryServer> servers)
         {
             if (ConnectionSettings == null)
@@ -160,17 +132,16 @@ namespace UCRepository.GalteZaRepository.Repository
             {
                 Execute(connection, "DELETE FROM RepositoryGroups");
                 Execute(connection, "DELETE FROM RepositoryServers");
-                foreach (var group in groups)
-                {
-                    Execute(connection, "INSERT INTO RepositoryGroups (GroupName) VALUES (@p0)", group);
-                }
-
-                foreach (var s in servers)
-                {
-                    Execute(connection, "INSERT INTO RepositoryServers (ServerName, ServerAddress, GroupName, UserName, UserPassword) VALUES (@p0, @p1, @p2, @p3, @p4)", s.Name, s.Address, s.Group, s.User, s.Password);
-                }
+                groups.ForEach(g => Execute(connection, "INSERT INTO RepositoryGroups (GroupName) VALUES (@p0)", g));
+                servers.ForEach(s => Execute(connection, "INSERT INTO RepositoryServers (ServerName, ServerAddress, GroupName, UserName, UserPassword) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                    s.Name, s.Address, s.Group, s.User, s.Password));
             }
 
+            Publish(groups, servers);
+        }
+
+        private void Publish(List<string> groups, List<DLRepositoryServer> servers)
+        {
             Groups = groups;
             Servers = servers;
             Changed?.Invoke(this, EventArgs.Empty);
@@ -181,6 +152,20 @@ namespace UCRepository.GalteZaRepository.Repository
             var connection = new SqlConnection(ConnectionSettings.ToConnectionString());
             connection.Open();
             return connection;
+        }
+
+        private static List<string[]> Read(SqlConnection connection, string sql)
+        {
+            var rows = new List<string[]>();
+            using (var reader = new SqlCommand(sql, connection).ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows.Add(Enumerable.Range(0, reader.FieldCount).Select(i => reader[i] as string ?? "").ToArray());
+                }
+            }
+
+            return rows;
         }
 
         private static void Execute(SqlConnection connection, string sql, params string[] values)

@@ -1,25 +1,24 @@
-// Stand-in for the maker's repository UI library: the repository windows the host opens (config, add/edit
-// group, add/edit server), each a Form hosting one UserControl whose fields are laid out in code; Create
-// asks the host to deploy the repository, Save writes to the repository and closes the window. Not the
-// maker's code.
+// Stand-in for the maker's repository UI library: the windows the repository host opens, each a Form
+// hosting one UserControl laid out in code: config (Create asks the host to deploy the repository there),
+// add/edit group and add/edit server (Save writes to the repository and closes the window) and server info
+// (name, address, and the time and version read through the server's SqlLib). Not the maker's code.
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using GalteZa.Common;
 using UCRepository.GalteZaRepository.Repository;
 
 namespace GalteZa.UI.Repo
 {
-    public delegate void AskingToCreateRepositoryHandler(SqlLib sqlConn);
-
     public class frmRepositoryConfigHost : Form
     {
         public UCRepositoryConfig ucRepositoryConfig1 = new UCRepositoryConfig();
 
         public frmRepositoryConfigHost()
         {
-            RepoLayout.Host(this, "Repository configuration", ucRepositoryConfig1);
+            RepoFields.Host(this, "Repository configuration", ucRepositoryConfig1);
         }
     }
 
@@ -29,7 +28,7 @@ namespace GalteZa.UI.Repo
 
         public frmRepositoryAddGroupHost()
         {
-            RepoLayout.Host(this, "Repository group", ucRepositoryAddGroup1);
+            RepoFields.Host(this, "Repository group", ucRepositoryAddGroup1);
         }
     }
 
@@ -39,38 +38,64 @@ namespace GalteZa.UI.Repo
 
         public frmRepositoryAddServerHost()
         {
-            RepoLayout.Host(this, "Repository server", ucRepositoryAddServer1);
+            RepoFields.Host(this, "Repository server", ucRepositoryAddServer1);
         }
     }
 
-    /// <summary>Server address, database and login of the repository; Create asks the host to deploy it there.</summary>
-    public class UCRepositoryConfig : UserControl
+    public class frmRepositoryItemInfoHost : Form
     {
-        private readonly TextBox server, database, user, password;
-        private readonly Label status;
+        public UCServerInfo ucServerInfo1 = new UCServerInfo();
 
-        public UCRepositoryConfig()
+        public frmRepositoryItemInfoHost()
         {
-            server = RepoLayout.Add(this, "Server address", 0, new TextBox { Name = "txtServer" });
-            database = RepoLayout.Add(this, "Database", 1, new TextBox { Name = "txtDatabase" });
-            user = RepoLayout.Add(this, "User", 2, new TextBox { Name = "txtUser" });
-            password = RepoLayout.Add(this, "Password", 3, new TextBox { Name = "txtPassword", PasswordChar = '*' });
-            RepoLayout.Add(this, "", 4, new Button { Name = "btnCreate", Text = "Create" }).Click += (s, e) => Create();
-            status = RepoLayout.Status(this, 5);
+            RepoFields.Host(this, "Server info", ucServerInfo1);
+        }
+    }
+
+    /// <summary>A window's fields, one labelled field a row, and a label under them where errors show.</summary>
+    public class RepoFields : UserControl
+    {
+        private readonly Label status = new Label { Name = "lblStatus", Location = new Point(10, 10), Size = new Size(350, 45) };
+
+        public RepoFields()
+        {
+            Controls.Add(status);
         }
 
-        public event AskingToCreateRepositoryHandler AskingToCreateRepository;
-
-        private void Create()
+        internal static void Host(Form form, string title, UserControl control)
         {
-            var sqlConn = new SqlLib
-            {
-                Settings = new SQLLibConnectionSettings { Server_Address = server.Text.Trim(), Database_Name = database.Text.Trim(), User_Name = user.Text.Trim(), User_Password = password.Text },
-            };
+            control.Dock = DockStyle.Fill;
+            form.Text = title;
+            form.ClientSize = control.Size;
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false;
+            form.StartPosition = FormStartPosition.CenterScreen;
+            form.Controls.Add(control);
+        }
+
+        protected T Add<T>(string caption, T field) where T : Control
+        {
+            var top = status.Top;
+            Controls.Add(new Label { Text = caption, Location = new Point(10, top + 3), AutoSize = true });
+            field.Location = new Point(120, top);
+            field.Width = field is Button ? 90 : 230;
+            Controls.Add(field);
+            status.Top = top + 30;
+            Size = new Size(370, top + 80);
+            return field;
+        }
+
+        /// <summary>Runs action, then closes the window when asked; shows the message instead when it fails.</summary>
+        protected void Run(Action action, string message, bool close)
+        {
             try
             {
-                AskingToCreateRepository?.Invoke(sqlConn);
-                status.Text = $"The repository is in {database.Text} on {server.Text}.";
+                action();
+                status.Text = message;
+                if (close)
+                {
+                    FindForm()?.Close();
+                }
             }
             catch (Exception e)
             {
@@ -79,18 +104,38 @@ namespace GalteZa.UI.Repo
         }
     }
 
+    /// <summary>Server address, database and login of the repository; Create asks the host to deploy it there.</summary>
+    public class UCRepositoryConfig : RepoFields
+    {
+        public UCRepositoryConfig()
+        {
+            var server = Add("Server address", new TextBox { Name = "txtServer" });
+            var database = Add("Database", new TextBox { Name = "txtDatabase" });
+            var user = Add("User", new TextBox { Name = "txtUser" });
+            var password = Add("Password", new TextBox { Name = "txtPassword", PasswordChar = '*' });
+            Add("", new Button { Name = "btnCreate", Text = "Create" }).Click += (s, e) => Run(
+                () => AskingToCreateRepository?.Invoke(new SqlLib
+                {
+                    Settings = new SQLLibConnectionSettings { Server_Address = server.Text.Trim(), Database_Name = database.Text.Trim(), User_Name = user.Text.Trim(), User_Password = password.Text },
+                }),
+                $"The repository is in {database.Text} on {server.Text}.",
+                false);
+        }
+
+        /// <summary>(sqlConn): deploy the repository where sqlConn points.</summary>
+        public event Action<SqlLib> AskingToCreateRepository;
+    }
+
     /// <summary>A group's name: a new group, or ExistingGroupname renamed.</summary>
-    public class UCRepositoryAddGroup : UserControl
+    public class UCRepositoryAddGroup : RepoFields
     {
         private readonly TextBox name;
-        private readonly Label status;
         private string existingGroupname = "";
 
         public UCRepositoryAddGroup()
         {
-            name = RepoLayout.Add(this, "Group name", 0, new TextBox { Name = "txtGroup" });
-            RepoLayout.Add(this, "", 1, new Button { Name = "btnSave", Text = "Save" }).Click += (s, e) => RepoLayout.Save(this, status, () => RepositoryCollection.SaveGroup(existingGroupname, name.Text));
-            status = RepoLayout.Status(this, 2);
+            name = Add("Group name", new TextBox { Name = "txtGroup" });
+            Add("", new Button { Name = "btnSave", Text = "Save" }).Click += (s, e) => Run(() => RepositoryCollection.SaveGroup(existingGroupname, name.Text), "", true);
         }
 
         public DLRepositoryCollection RepositoryCollection { get; set; }
@@ -103,24 +148,24 @@ namespace GalteZa.UI.Repo
     }
 
     /// <summary>A server's name, address, group and login: a new server, or EditExistingServerName changed.</summary>
-    public class UCRepositoryAddServer : UserControl
+    public class UCRepositoryAddServer : RepoFields
     {
         private readonly TextBox name, address, user, password;
         private readonly ComboBox group;
-        private readonly Label status;
         private DLRepositoryCollection repositoryCollection;
         private string editExistingServerName = "";
 
         public UCRepositoryAddServer()
         {
-            name = RepoLayout.Add(this, "Server name", 0, new TextBox { Name = "txtName" });
-            address = RepoLayout.Add(this, "Server address", 1, new TextBox { Name = "txtAddress" });
-            group = RepoLayout.Add(this, "Group", 2, new ComboBox { Name = "cmbGroup" });
-            user = RepoLayout.Add(this, "User", 3, new TextBox { Name = "txtUser" });
-            password = RepoLayout.Add(this, "Password", 4, new TextBox { Name = "txtPassword", PasswordChar = '*' });
-            RepoLayout.Add(this, "", 5, new Button { Name = "btnSave", Text = "Save" }).Click += (s, e) => RepoLayout.Save(this, status, () =>
-                RepositoryCollection.SaveServer(editExistingServerName, new DLRepositoryServer { Name = name.Text.Trim(), Address = address.Text.Trim(), Group = group.Text.Trim(), User = user.Text.Trim(), Password = password.Text }));
-            status = RepoLayout.Status(this, 6);
+            name = Add("Server name", new TextBox { Name = "txtName" });
+            address = Add("Server address", new TextBox { Name = "txtAddress" });
+            group = Add("Group", new ComboBox { Name = "cmbGroup" });
+            user = Add("User", new TextBox { Name = "txtUser" });
+            password = Add("Password", new TextBox { Name = "txtPassword", PasswordChar = '*' });
+            Add("", new Button { Name = "btnSave", Text = "Save" }).Click += (s, e) => Run(
+                () => RepositoryCollection.SaveServer(editExistingServerName, new DLRepositoryServer { Name = name.Text.Trim(), Address = address.Text.Trim(), Group = group.Text.Trim(), User = user.Text.Trim(), Password = password.Text }),
+                "",
+                true);
         }
 
         public DLRepositoryCollection RepositoryCollection
@@ -153,50 +198,40 @@ namespace GalteZa.UI.Repo
         }
     }
 
-    /// <summary>Lays out the repository windows: a label and a field per row.</summary>
-    internal static class RepoLayout
+    /// <summary>logicalServerName, its address and, read through sqlControl, its time and version or its error.</summary>
+    public class UCServerInfo : UserControl
     {
-        public static void Host(Form form, string title, UserControl control)
+        private readonly Label info = new Label { Name = "lblInfo", Dock = DockStyle.Fill, Padding = new Padding(10) };
+
+        public UCServerInfo()
         {
-            control.Dock = DockStyle.Fill;
-            form.Text = title;
-            form.ClientSize = control.Size;
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
-            form.MaximizeBox = false;
-            form.StartPosition = FormStartPosition.CenterScreen;
-            form.Controls.Add(control);
+            Size = new Size(420, 200);
+            Controls.Add(info);
         }
 
-        public static T Add<T>(UserControl parent, string caption, int row, T field) where T : Control
-        {
-            parent.Controls.Add(new Label { Text = caption, Location = new Point(10, 13 + row * 30), AutoSize = true });
-            field.Location = new Point(120, 10 + row * 30);
-            field.Width = field is Button ? 90 : 230;
-            parent.Controls.Add(field);
-            parent.Size = new Size(370, 60 + row * 30);
-            return field;
-        }
+        public string logicalServerName { get; set; } = "";
 
-        /// <summary>The label at the foot of a window where errors show.</summary>
-        public static Label Status(UserControl parent, int row)
-        {
-            var status = new Label { Name = "lblStatus", Location = new Point(10, 10 + row * 30), Size = new Size(350, 45) };
-            parent.Controls.Add(status);
-            parent.Size = new Size(370, 60 + row * 30);
-            return status;
-        }
+        public SqlLib sqlControl { get; set; }
 
-        /// <summary>Runs save and closes the window, or shows why it failed.</summary>
-        public static void Save(UserControl control, Label status, Action save)
+        protected override async void OnLoad(EventArgs e)
         {
-            try
+            base.OnLoad(e);
+            var header = $"Server: {logicalServerName}\nAddress: {sqlControl?.Settings?.Server_Address}\n\n";
+            info.Text = header + "Connecting…";
+            var details = await Task.Run(() =>
             {
-                save();
-                control.FindForm()?.Close();
-            }
-            catch (Exception e)
+                try
+                {
+                    return $"Time: {sqlControl.GetServerTime():yyyy-MM-dd HH:mm:ss}\nVersion: {sqlControl.OpenDataTable("SELECT @@VERSION").Rows[0][0]}";
+                }
+                catch (Exception ex)
+                {
+                    return "Error: " + ex.Message;
+                }
+            });
+            if (!IsDisposed)
             {
-                status.Text = e.Message;
+                info.Text = header + details;
             }
         }
     }

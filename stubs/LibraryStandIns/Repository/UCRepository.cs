@@ -18,14 +18,6 @@ namespace DLSqlServerObjectList
 
 namespace UCRepository
 {
-    public delegate void RepositoryRequestAddEditServerWindowHandler(bool enforceInsert, string NewServerName, string NewServerAddress, DLRepositoryCollection RepositoryCollection);
-
-    public delegate void RepositoryRequestAddEditGroupWindowHandler(string GroupName, DLRepositoryCollection RepositoryCollection);
-
-    public delegate void RepositoryRequestConfigHandler();
-
-    public delegate void RepositoryRequestServerInfoHandler(string ServerName, DLRepositoryCollection RepositoryCollection);
-
     public class UCRepository : UserControl
     {
         private readonly TreeView tree = new TreeView { Name = "tree", Dock = DockStyle.Fill, HideSelection = false };
@@ -33,30 +25,19 @@ namespace UCRepository
         private readonly Button okButton = new Button { Name = "btnOK", Text = "OK", Dock = DockStyle.Right };
         private readonly Button closeButton = new Button { Name = "btnClose", Text = "X", Dock = DockStyle.Right, Width = 28 };
         private DLRepositoryCollection repositoryItems;
-        private bool okButtonVisible = true;
-        private bool closeButtonShown = true;
 
         public UCRepository()
         {
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62 };
             AddButton(buttons, "btnAddServer", "Add server", () => RepositoryRequestAddEditServerWindow?.Invoke(true, "", "", RepositoryItems));
-            AddButton(buttons, "btnEditServer", "Edit server", () => WithServer(s => RepositoryRequestAddEditServerWindow?.Invoke(false, s.Name, s.Address, RepositoryItems)));
-            AddButton(buttons, "btnServerInfo", "Server info", () => WithServer(s => RepositoryRequestServerInfo?.Invoke(s.Name, RepositoryItems)));
+            AddButton(buttons, "btnEditServer", "Edit server", () => WithSelected<DLRepositoryServer>(s => RepositoryRequestAddEditServerWindow?.Invoke(false, s.Name, s.Address, RepositoryItems)));
+            AddButton(buttons, "btnServerInfo", "Server info", () => WithSelected<DLRepositoryServer>(s => RepositoryRequestServerInfo?.Invoke(s.Name, RepositoryItems)));
             AddButton(buttons, "btnNewGroup", "New group", () =>
             {
                 tree.SelectedNode = null;
                 RepositoryRequestAddEditGroupWindow?.Invoke("", RepositoryItems);
             });
-            AddButton(buttons, "btnEditGroup", "Edit group", () =>
-            {
-                if (selectedGroup == "")
-                {
-                    status.Text = "Select a group first.";
-                    return;
-                }
-
-                RepositoryRequestAddEditGroupWindow?.Invoke(selectedGroup, RepositoryItems);
-            });
+            AddButton(buttons, "btnEditGroup", "Edit group", () => WithSelected<string>(g => RepositoryRequestAddEditGroupWindow?.Invoke(g, RepositoryItems)));
             AddButton(buttons, "btnConfig", "Config", () => RepositoryRequestConfig?.Invoke());
             var top = new Panel { Dock = DockStyle.Top, Height = 28 };
             top.Controls.Add(new Label { Text = "Shared Repository", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Font, FontStyle.Bold) });
@@ -76,13 +57,16 @@ namespace UCRepository
 
         public enum GroupNumberDisplayEnum { Embedded, None }
 
-        public event RepositoryRequestAddEditServerWindowHandler RepositoryRequestAddEditServerWindow;
+        /// <summary>(enforceInsert, NewServerName, NewServerAddress, RepositoryCollection).</summary>
+        public event Action<bool, string, string, DLRepositoryCollection> RepositoryRequestAddEditServerWindow;
 
-        public event RepositoryRequestAddEditGroupWindowHandler RepositoryRequestAddEditGroupWindow;
+        /// <summary>(GroupName, RepositoryCollection).</summary>
+        public event Action<string, DLRepositoryCollection> RepositoryRequestAddEditGroupWindow;
 
-        public event RepositoryRequestConfigHandler RepositoryRequestConfig;
+        public event Action RepositoryRequestConfig;
 
-        public event RepositoryRequestServerInfoHandler RepositoryRequestServerInfo;
+        /// <summary>(ServerName, RepositoryCollection).</summary>
+        public event Action<string, DLRepositoryCollection> RepositoryRequestServerInfo;
 
         // Settings of the maker's control that the stand-in has no use for.
         public bool AllowExpandDatabases { get; set; }
@@ -108,6 +92,8 @@ namespace UCRepository
         public Color ThemeColor1 { get; set; }
         public Color ThemeColor2 { get; set; }
         public bool TreeShowConnectedGroup { get; set; }
+        public bool TreeShowGroups { get; set; }
+        public GroupNumberDisplayEnum GroupNumberDisplay { get; set; }
         public bool UseDynamicFonts { get; set; }
 
         // Settings the stand-in uses.
@@ -117,31 +103,15 @@ namespace UCRepository
 
         public bool AutoLoad { get; set; } = true;
 
-        public GroupNumberDisplayEnum GroupNumberDisplay { get; set; }
-
         public DLLogger LoggerObject { get; set; }
-
-        public bool TreeShowGroups { get; set; } = true;
 
         public List<string> selectedServers { get; set; }
 
-        public bool closeButtonVisible
-        {
-            get => closeButtonShown;
-            set => closeButton.Visible = closeButtonShown = value;
-        }
+        public bool closeButtonVisible { get; set; } = true;
 
-        public bool OKButtonVisible
-        {
-            get => okButtonVisible;
-            set => okButton.Visible = okButtonVisible = value;
-        }
+        public bool OKButtonVisible { get; set; } = true;
 
-        public Color treeBackColor
-        {
-            get => tree.BackColor;
-            set => tree.BackColor = value;
-        }
+        public Color treeBackColor { get; set; } = SystemColors.Window;
 
         public DLRepositoryCollection RepositoryItems
         {
@@ -159,10 +129,9 @@ namespace UCRepository
             }
         }
 
-        /// <summary>The selected server's name, "" when no server is selected.</summary>
+        /// <summary>The selected server's or group's name, "" when none is selected.</summary>
         public string selectedServer => (tree.SelectedNode?.Tag as DLRepositoryServer)?.Name ?? "";
 
-        /// <summary>The selected group's name, "" when no group is selected.</summary>
         public string selectedGroup => tree.SelectedNode?.Tag as string ?? "";
 
         /// <summary>Creates the repository tables where sqlConn points when missing, and shows that repository.</summary>
@@ -188,6 +157,9 @@ namespace UCRepository
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            okButton.Visible = OKButtonVisible;
+            closeButton.Visible = closeButtonVisible;
+            tree.BackColor = treeBackColor;
             if (AutoLoad)
             {
                 try
@@ -209,22 +181,19 @@ namespace UCRepository
             parent.Controls.Add(button);
         }
 
-        private void WithServer(Action<DLRepositoryServer> action)
+        private void WithSelected<T>(Action<T> action) where T : class
         {
-            var server = tree.SelectedNode?.Tag as DLRepositoryServer;
-            if (server == null)
+            if (tree.SelectedNode?.Tag is T item)
             {
-                status.Text = "Select a server first.";
-                return;
+                action(item);
             }
-
-            action(server);
+            else
+            {
+                status.Text = "Select a " + (typeof(T) == typeof(string) ? "group" : "server") + " first.";
+            }
         }
 
-        private void RepositoryChanged(object sender, EventArgs e)
-        {
-            FillTree();
-        }
+        private void RepositoryChanged(object sender, EventArgs e) => FillTree();
 
         private void FillTree()
         {
@@ -232,19 +201,15 @@ namespace UCRepository
             var groups = repositoryItems.Groups.Union(servers.Select(s => s.Group).Where(g => g != ""), StringComparer.OrdinalIgnoreCase).OrderBy(g => g).ToList();
             tree.BeginUpdate();
             tree.Nodes.Clear();
-            foreach (var group in TreeShowGroups ? groups : new List<string>())
+            foreach (var group in groups)
             {
                 var members = servers.Where(s => s.Group.Equals(group, StringComparison.OrdinalIgnoreCase)).ToList();
-                var node = tree.Nodes.Add(GroupNumberDisplay == GroupNumberDisplayEnum.Embedded ? $"{group} ({members.Count})" : group);
+                var node = tree.Nodes.Add($"{group} ({members.Count})");
                 node.Tag = group;
                 members.ForEach(s => node.Nodes.Add(new TreeNode(s.Name) { Tag = s }));
             }
 
-            foreach (var server in servers.Where(s => !TreeShowGroups || s.Group == ""))
-            {
-                tree.Nodes.Add(new TreeNode(server.Name) { Tag = server });
-            }
-
+            servers.Where(s => s.Group == "").ToList().ForEach(s => tree.Nodes.Add(new TreeNode(s.Name) { Tag = s }));
             if (AutoExpandAll && servers.Count <= AutoExpandAllIgnoreAboveThisNumber)
             {
                 tree.ExpandAll();
