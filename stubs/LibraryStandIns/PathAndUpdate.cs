@@ -85,9 +85,10 @@ namespace GalteZa.Common
             return FullVersion(AvailableVersion) > FullVersion(CurrentVersion);
         }
 
+        /// <summary>The version with all four parts; build metadata after '+' does not count.</summary>
         private static Version FullVersion(string text)
         {
-            var version = new Version(text);
+            var version = new Version(text.Split('+')[0]);
             return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
         }
     }
