@@ -13,37 +13,37 @@ namespace GalteZa.Common
     {
         private const string EnvironmentKey = "Environment";
 
+        private List<string> _folders;
+
         public DLEnvironmentPathControl()
         {
             using (var key = Registry.CurrentUser.OpenSubKey(EnvironmentKey))
             {
-                Folders = ((key?.GetValue("Path") as string) ?? "").Split(';').ToList();
+                _folders = ((key?.GetValue("Path") as string) ?? "").Split(';').ToList();
             }
         }
 
-        public List<string> Folders { get; private set; }
-
         public void AddFolderToPath(string folder)
         {
-            Folders.Add(folder);
+            _folders.Add(folder);
         }
 
         public void RemoveFolderFromPath(string folder)
         {
-            Folders.RemoveAll(f => string.Equals(f.TrimEnd('\\', '/'), folder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
+            _folders.RemoveAll(f => string.Equals(f.TrimEnd('\\', '/'), folder.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Drops empty and repeated entries.</summary>
         public void CleanupPath()
         {
-            Folders = Folders.Where(f => f.Trim() != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            _folders = _folders.Where(f => f.Trim() != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public void WritePath()
         {
             using (var key = Registry.CurrentUser.CreateSubKey(EnvironmentKey))
             {
-                key.SetValue("Path", string.Join(";", Folders));
+                key.SetValue("Path", string.Join(";", _folders));
             }
         }
     }
@@ -53,14 +53,13 @@ namespace GalteZa.Common
     /// </summary>
     public class DLUpdater
     {
+        private readonly string _currentVersion;
+        private string _availableVersion;
+
         public DLUpdater(string currentVersion)
         {
-            CurrentVersion = currentVersion;
+            _currentVersion = currentVersion;
         }
-
-        public string CurrentVersion { get; set; }
-
-        public string AvailableVersion { get; private set; }
 
         public DLLogger MyLogger { get; set; }
 
@@ -70,7 +69,7 @@ namespace GalteZa.Common
         {
             try
             {
-                AvailableVersion = XDocument.Load(xmlHttpPath).Root.Element("Version").Value;
+                _availableVersion = XDocument.Load(xmlHttpPath).Root.Element("Version").Value;
                 return true;
             }
             catch (Exception e)
@@ -82,7 +81,7 @@ namespace GalteZa.Common
 
         public bool IsUpdateRequired()
         {
-            return FullVersion(AvailableVersion) > FullVersion(CurrentVersion);
+            return FullVersion(_availableVersion) > FullVersion(_currentVersion);
         }
 
         /// <summary>The version with all four parts; build metadata after '+' does not count.</summary>
