@@ -24,5 +24,6 @@ for _ in $(seq 100); do
     sleep 0.2
 done
 
+# One test at a time: Mono's Windows Forms and libgdiplus (pango) crash when two threads draw at once.
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-MONO_IOMAP=all xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Tests.dll -noshadow
+MONO_IOMAP=all xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Tests.dll -noshadow -parallel none
