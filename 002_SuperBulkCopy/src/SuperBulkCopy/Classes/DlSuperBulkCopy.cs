@@ -108,7 +108,8 @@ namespace SuperBulkCopy.Classes
             var sql = new SqlLib { ConnectionString = OutputTableSettings.ConnectionString };
             var table = "[" + OutputTableSettings.TableName.Replace("]", "]]") + "]";
             var reader = new LargeFileReader(InputFileSettings.Filename);
-            var customValues = CustomFieldValues();
+            var customFields = CustomFields();
+            var customValues = customFields.Select(f => f.Value).ToArray();
             DataTable structure = null;
             Task pendingWrite = Task.CompletedTask;
             var remainder = "";
@@ -146,7 +147,7 @@ namespace SuperBulkCopy.Classes
                     var containsHeaders = false;
                     if (structure == null)
                     {
-                        structure = CreateTable(sql, table, rows[0]);
+                        structure = CreateTable(sql, table, rows[0], customFields);
                         containsHeaders = InputFileSettings.HasHeaders;
                     }
 
@@ -178,7 +179,7 @@ namespace SuperBulkCopy.Classes
 
             if (OutputTableSettings.OptimizeDataTypes)
             {
-                OptimizeDataTypes(sql, structure.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList());
+                OptimizeDataTypes(sql, table, structure.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList());
             }
 
             Stats.Action = "Completed";
@@ -204,20 +205,21 @@ namespace SuperBulkCopy.Classes
             ProgressUpdated?.Invoke(this, message);
         }
 
-        private string[] CustomFieldValues()
+        /// <summary>The custom fields' column names and the values they hold on every row.</summary>
+        private List<KeyValuePair<string, string>> CustomFields()
         {
-            var values = new List<string>();
+            var fields = new List<KeyValuePair<string, string>>();
             if (OutputCustomFields.CreateCustomFields && OutputCustomFields.InputFilename)
             {
-                values.Add(Path.GetFileName(InputFileSettings.Filename));
+                fields.Add(new KeyValuePair<string, string>("InputFilename", Path.GetFileName(InputFileSettings.Filename)));
             }
 
             if (OutputCustomFields.CreateCustomFields && OutputCustomFields.InputDirectory)
             {
-                values.Add(Path.GetDirectoryName(Path.GetFullPath(InputFileSettings.Filename)));
+                fields.Add(new KeyValuePair<string, string>("InputDirectory", Path.GetDirectoryName(Path.GetFullPath(InputFileSettings.Filename))));
             }
 
-            return values.ToArray();
+            return fields;
         }
 
         /// <summary>
@@ -258,7 +260,7 @@ namespace SuperBulkCopy.Classes
         /// Drops the table when it should be overwritten, creates it with NVARCHAR(MAX) columns named
         /// by the header row (else Column1…N) plus the custom fields, and gives its DataTable structure.
         /// </summary>
-        private DataTable CreateTable(SqlLib sql, string table, string[] firstRow)
+        private DataTable CreateTable(SqlLib sql, string table, string[] firstRow, List<KeyValuePair<string, string>> customFields)
         {
             var structure = new DataTable(table);
             for (var i = 0; i < firstRow.Length; i++)
@@ -267,14 +269,9 @@ namespace SuperBulkCopy.Classes
                 structure.Columns.Add(name, typeof(string));
             }
 
-            if (OutputCustomFields.CreateCustomFields && OutputCustomFields.InputFilename)
+            foreach (var field in customFields)
             {
-                structure.Columns.Add("InputFilename", typeof(string));
-            }
-
-            if (OutputCustomFields.CreateCustomFields && OutputCustomFields.InputDirectory)
-            {
-                structure.Columns.Add("InputDirectory", typeof(string));
+                structure.Columns.Add(field.Key, typeof(string));
             }
 
             if (OutputTableSettings.OverwriteExistingTable && sql.ObjectExists(table))
@@ -297,11 +294,10 @@ namespace SuperBulkCopy.Classes
         /// Gives each column the narrowest type that DlDataTypeDetector finds for all its values:
         /// INT, BIGINT and FLOAT widen into each other, any other mix stays NVARCHAR.
         /// </summary>
-        private void OptimizeDataTypes(SqlLib sql, List<string> columnNames)
+        private void OptimizeDataTypes(SqlLib sql, string table, List<string> columnNames)
         {
             OnProgressUpdated("Optimizing data types of " + OutputTableSettings.TableName);
             var numbers = new List<SqlDbType> { SqlDbType.Int, SqlDbType.BigInt, SqlDbType.Float };
-            var table = "[" + OutputTableSettings.TableName.Replace("]", "]]") + "]";
             for (var i = 0; i < columnNames.Count; i++)
             {
                 var column = "[" + columnNames[i].Replace("]", "]]") + "]";
