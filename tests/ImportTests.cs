@@ -68,7 +68,7 @@ namespace Tests
         {
             var file = TestSupport.NewFile("long.txt", "a\tb\nc\td\ne\tf\n");
 
-            Import(file, "Limited", "/InputMaximumReadBytes:8");
+            Import(file, "Limited", "/InputMaximumReadBytes:10");
 
             Assert.Equal("a|b\nc|d", TestSupport.Rows(TestSupport.Select("Limited")));
         }

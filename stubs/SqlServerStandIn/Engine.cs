@@ -154,7 +154,7 @@ static class Engine
                 SqlType.BigInt => whole,
                 SqlType.Float => Convert.ToDouble(v),
                 SqlType.Bit => Convert.ToDouble(v) != 0,
-                SqlType.DateTime => (DateTime)v,
+                SqlType.DateTime => (DateTime)v >= new DateTime(1753, 1, 1) ? v : throw new SqlError(242, $"The conversion of the value '{Str(v)}' to data type datetime resulted in an out-of-range value."),
                 _ => (Guid)v,
             };
         }

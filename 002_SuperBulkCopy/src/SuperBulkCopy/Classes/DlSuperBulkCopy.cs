@@ -134,9 +134,9 @@ namespace SuperBulkCopy.Classes
                         GuessDelimitersAndHeaders(text);
                     }
 
-                    // A row cut at the chunk's end goes on into the next chunk.
+                    // A row cut at the chunk's end goes on into the next chunk; one cut by the read limit is left out.
                     var rowDelimiter = InputFileSettings.Delimiters.Row;
-                    var end = reader.Offset >= limit ? text.Length : text.LastIndexOf(rowDelimiter, StringComparison.Ordinal);
+                    var end = reader.Offset >= fileSize ? text.Length : text.LastIndexOf(rowDelimiter, StringComparison.Ordinal);
                     remainder = end < 0 ? text : text.Substring(Math.Min(text.Length, end + rowDelimiter.Length));
                     var rows = end < 0 ? new List<string[]>() : SplitRows(text.Substring(0, end));
                     if (rows.Count == 0)
