@@ -70,6 +70,71 @@ namespace Tests
             }
         }
 
+        private static void FillNumbers(int rows)
+        {
+            var table = new DataTable();
+            table.Columns.Add("N", typeof(int));
+            for (var n = 1; n <= rows; n++)
+            {
+                table.Rows.Add(n);
+            }
+
+            var sql = new SqlLib { ConnectionString = TestSupport.SqlConnectionString };
+            sql.ExecuteCommand("DROP TABLE [Numbers]", true);
+            sql.ExecuteCommand("CREATE TABLE [Numbers] ([N] INT NOT NULL)", false);
+            using (var copy = new SqlBulkCopy(TestSupport.SqlConnectionString) { DestinationTableName = "[Numbers]" })
+            {
+                copy.WriteToServer(table);
+            }
+        }
+
+        [Fact]
+        public void AnAsyncBackupKeepsTheRowsAfterTheLastFullBuffer()
+        {
+            var port = Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433";
+            FillNumbers(25);
+            var file = TestSupport.NewFile("numbers.sbk", "");
+            using (var backup = Packer(file, port))
+            {
+                backup.SqlQuery = "SELECT * FROM [Numbers]";
+                backup.LinesInBuffer = 10;
+                backup.AllowAsyncDataWrite = true;
+                Assert.True(backup.SqlToFile());
+            }
+
+            using (var restore = Packer(file, port))
+            {
+                restore.OutputTable = "NumbersRestored";
+                Assert.True(restore.FileToSql());
+            }
+
+            Assert.Equal(TestSupport.Rows(TestSupport.Select("Numbers")), TestSupport.Rows(TestSupport.Select("NumbersRestored")));
+        }
+
+        [Fact]
+        public void AStopRequestedDuringABackupRaisesOperationAborted()
+        {
+            FillNumbers(25);
+            using (var backup = Packer(TestSupport.NewFile("stopped.sbk", ""), Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433"))
+            {
+                var aborted = false;
+                backup.SqlQuery = "SELECT * FROM [Numbers]";
+                backup.LinesInBuffer = 10;
+                backup.ProgressReport += (linesRead, percentDone, stats) =>
+                {
+                    if (linesRead > 0)
+                    {
+                        backup.RequestStop();
+                    }
+                };
+                backup.OperationAborted += () => aborted = true;
+
+                Assert.False(backup.SqlToFile());
+                Assert.Equal("Operation Aborted", backup.SqlToFileLastMessage);
+                Assert.True(aborted);
+            }
+        }
+
         [Fact]
         public void ExportsADataTableToPostgreSql()
         {

@@ -69,6 +69,11 @@ namespace SuperBulkCopyExample
             {
                 preview.PreviewMode = true;
                 var previewed = preview.FileToSql();
+                if (preview.PreviewDataTable == null)
+                {
+                    return false;
+                }
+
                 Console.WriteLine(preview.RestoreSchemaPreview);
                 foreach (System.Data.DataRow row in preview.PreviewDataTable.Rows)
                 {

@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.IO;
 using System.Globalization;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Linq;
 using System.Diagnostics;
@@ -255,7 +256,7 @@ namespace GalteZa
 		private bool _isInputReadComplete;
 		private bool _isQueueWorkComplete;
 
-		private Queue<FileQueueBuffer> _writeQueue;
+		private ConcurrentQueue<FileQueueBuffer> _writeQueue;
 		public struct FileQueueBuffer
 		{
 			public GZipStream FileHandle;
@@ -453,25 +454,22 @@ namespace GalteZa
 					}
 				}
 
-				if (!AllowAsyncDataWrite)
+				if (output.Length > 0)
 				{
-					if (output.Length > 0)
+					OnProgressReport(totalLinesProcessed, _percentDone, s);
+
+
+					s.BytesRead += output.Length;
+					if (!Compress)
 					{
-						OnProgressReport(totalLinesProcessed, _percentDone, s);
-
-
-						s.BytesRead += output.Length;
-						if (!Compress)
-						{
-							AppendBufferToFile(output.ToString(), filestreamUncompressed);
-
-						}
-						else
-						{
-							AppendBufferToFile(output.ToString(), filestiCompressed);
-						}
+						AppendBufferToFile(output.ToString(), filestreamUncompressed);
 
 					}
+					else
+					{
+						AppendBufferToFile(output.ToString(), filestiCompressed);
+					}
+
 				}
 
 				filestiCompressed.Close();
@@ -504,6 +502,7 @@ namespace GalteZa
 				{
 					SqlToFileLastMessage = "Operation Aborted";
 					Pw.WriteDebug(SqlToFileLastMessage, "SqlToFile", Warning);
+					OnOperationAborted();
 					_requestStop = false;
 					successfulCompletion = false;
 				}
@@ -537,7 +536,7 @@ namespace GalteZa
 		{
 			if (_writeQueue == null)
 			{
-				_writeQueue = new Queue<FileQueueBuffer>();
+				_writeQueue = new ConcurrentQueue<FileQueueBuffer>();
 			}
 
 			if (AllowAsyncDataWrite)
@@ -568,7 +567,7 @@ namespace GalteZa
 			while (_writeQueue.Count > 0)
 			{
 				FileQueueBuffer fqb;
-				fqb = _writeQueue.Dequeue();
+				_writeQueue.TryDequeue(out fqb);
 				AppendBufferToFile(fqb.Content, fqb.FileHandle);
 			}
 		}
@@ -745,6 +744,7 @@ namespace GalteZa
 			if (_requestStop && !PreviewMode)
 			{
 				Pw.WriteDebug("Stop request handled", "FileToSql", Warning);
+				OnOperationAborted();
 				_requestStop = false;
 				success = false;
 			}
