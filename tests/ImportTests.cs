@@ -43,12 +43,12 @@ namespace Tests
         [Fact]
         public void GuessesTheDelimitersAndDetectsTheHeaderRow()
         {
-            var file = TestSupport.NewFile("guess.csv", "Id;Name;Price\r\n1;pen;2.5\r\n2;ink;3\r\n");
+            var file = TestSupport.NewFile("guess.csv", "\uFEFFId;Name;Price\r\n1;pen;2.5\r\n2;ink;3\r\n");
 
             Import(file, "Guessed", "/InputAutoGuessDelimiters:true", "/InputAutoDetectHeaders:true");
 
             var table = TestSupport.Select("Guessed");
-            Assert.Equal(new[] { "Id", "Name", "Price" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal("Id|Name|Price", string.Join("|", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
             Assert.Equal("1|pen|2.5\n2|ink|3", TestSupport.Rows(table));
         }
 

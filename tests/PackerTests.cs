@@ -65,8 +65,54 @@ namespace Tests
             using (var preview = Packer(file, "1"))
             {
                 preview.PreviewMode = true;
+                preview.PreviewBytes = 1;
+                Assert.True(preview.FileToSql());
                 Assert.True(preview.FileToSql());
                 Assert.Equal(TestSupport.Rows(original), TestSupport.Rows(preview.PreviewDataTable));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void BinaryValuesAndNullsComeBackFromACompressedOrPlainBackupRestoredTwiceByOnePacker(bool compress)
+        {
+            var port = Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433";
+            var table = new DataTable();
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Data", typeof(byte[]));
+            table.Columns.Add("Added", typeof(DateTime));
+            table.Rows.Add(1, DBNull.Value, DBNull.Value);
+            table.Rows.Add(2, new byte[] { 0, 2, 255 }, new DateTime(2026, 1, 2, 10, 30, 0));
+            table.Rows.Add(3, new byte[] { 0, 3, 255 }, new DateTime(2026, 1, 3, 10, 30, 0));
+            var sql = new SqlLib { ConnectionString = TestSupport.SqlConnectionString };
+            sql.ExecuteCommand("DROP TABLE [Files]", true);
+            sql.ExecuteCommand("CREATE TABLE [Files] ([Id] INT NOT NULL, [Data] VARBINARY(MAX) NULL, [Added] DATETIME NULL)", false);
+            using (var copy = new SqlBulkCopy(TestSupport.SqlConnectionString) { DestinationTableName = "[Files]" })
+            {
+                copy.WriteToServer(table);
+            }
+
+            var file = TestSupport.NewFile("files.sbk", "");
+            using (var backup = Packer(file, port))
+            {
+                backup.SqlQuery = "SELECT * FROM [Files]";
+                backup.Compress = compress;
+                backup.AllowUnifiedDateFormat = true;
+                Assert.True(backup.SqlToFile());
+            }
+
+            using (var restore = Packer(file, port))
+            {
+                restore.BufferSize = 1001;
+                restore.RestoreForceDateTimePattern = true;
+                restore.RestoreForceDateTimePatternDesc = "yyyy/MM/dd HH:mm:ss.fff";
+                foreach (var restored in new[] { "FilesRestored", "FilesRestoredAgain" })
+                {
+                    restore.OutputTable = restored;
+                    Assert.True(restore.FileToSql());
+                    Assert.Equal(table.Rows.Cast<DataRow>().Select(r => r.ItemArray), TestSupport.Select(restored).Rows.Cast<DataRow>().Select(r => r.ItemArray));
+                }
             }
         }
 
@@ -100,6 +146,8 @@ namespace Tests
                 backup.LinesInBuffer = 10;
                 backup.AllowAsyncDataWrite = true;
                 Assert.True(backup.SqlToFile());
+                var again = Task.Run(() => backup.SqlToFile());
+                Assert.True(again.Wait(TimeSpan.FromSeconds(30)) && again.Result);
             }
 
             using (var restore = Packer(file, port))
@@ -112,7 +160,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AStopRequestedDuringABackupRaisesOperationAborted()
+        public async Task AStopRequestedDuringABackupRaisesOperationAborted()
         {
             FillNumbers(25);
             using (var backup = Packer(TestSupport.NewFile("stopped.sbk", ""), Environment.GetEnvironmentVariable("SBCP_SQL_PORT") ?? "1433"))
@@ -129,7 +177,7 @@ namespace Tests
                 };
                 backup.OperationAborted += () => aborted = true;
 
-                Assert.False(backup.SqlToFile());
+                Assert.False(await backup.SqlToFileAsync());
                 Assert.Equal("Operation Aborted", backup.SqlToFileLastMessage);
                 Assert.True(aborted);
             }
@@ -140,19 +188,21 @@ namespace Tests
         {
             var postgreSql = $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("SBCP_PG_PORT") ?? "5432"};Username=postgres;Database=postgres";
             var sql = new SqlLib { ConnectionString = postgreSql };
-            sql.ExecuteCommand("DROP TABLE IF EXISTS exported_people; CREATE TABLE exported_people (name text, city text)", false);
+            sql.ExecuteCommand("DROP TABLE IF EXISTS exported_people; CREATE TABLE exported_people (name text, city text, age integer)", false);
             var table = new DataTable("exported_people");
             table.Columns.Add("name");
             table.Columns.Add("city");
-            table.Rows.Add("Zoë", "Genève");
-            table.Rows.Add("O'Brien", "Cork");
+            table.Columns.Add("age", typeof(int));
+            table.Rows.Add("Zoë", "Genève", 41);
+            table.Rows.Add("O'Brien", null, null);
 
             using (var packer = new DLDataTablePacker { Pw = new DLProjectWrapper(new DLLogger(DLLogger.LogDataType_Enum.Text)) })
             {
+                Assert.Equal(0, packer.ExportMemoryDataTableToServerPostgreSql(table.Clone(), overwriteConnectionString: postgreSql));
                 Assert.Equal(2, packer.ExportMemoryDataTableToServerPostgreSql(table, overwriteConnectionString: postgreSql));
             }
 
-            Assert.Equal("O'Brien|Cork\nZoë|Genève", TestSupport.Rows(sql.OpenDataTable("SELECT * FROM exported_people ORDER BY name")));
+            Assert.Equal("O'Brien|True|\nZoë|False|41", TestSupport.Rows(sql.OpenDataTable("SELECT name, city IS NULL, age FROM exported_people ORDER BY name")));
         }
     }
 }

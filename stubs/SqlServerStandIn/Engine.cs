@@ -8,7 +8,7 @@ using System.Text;
 
 enum SqlType
 {
-    Int, BigInt, Float, Bit, DateTime, NVarChar, Guid
+    Int, BigInt, Float, Bit, DateTime, NVarChar, Guid, VarBinary
 }
 
 class Column
@@ -138,6 +138,8 @@ static class Engine
     {
         try
         {
+            if (c.Type == SqlType.VarBinary)
+                return v == null || v is byte[] ? v : throw new FormatException();
             if (v == null || c.Type == SqlType.NVarChar)
                 return v == null ? null : c.Length >= 0 && Str(v).Length > c.Length ? throw new SqlError(8152, $"String data would be truncated in column '{c.Name}'.") : Str(v);
             if (v is string s)

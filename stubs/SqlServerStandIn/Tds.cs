@@ -29,7 +29,7 @@ class Buf
 class Tds
 {
     // Per SqlType: nullable TDS type, fixed-length type (which the client takes NOT NULL columns to be), size.
-    static readonly int[,] Types = { { 0x26, 0x38, 4 }, { 0x26, 0x7F, 8 }, { 0x6D, 0x3E, 8 }, { 0x68, 0x32, 1 }, { 0x6F, 0x3D, 8 }, { 0xE7, 0xE7, 0 }, { 0x24, 0x24, 16 } };
+    static readonly int[,] Types = { { 0x26, 0x38, 4 }, { 0x26, 0x7F, 8 }, { 0x6D, 0x3E, 8 }, { 0x68, 0x32, 1 }, { 0x6F, 0x3D, 8 }, { 0xE7, 0xE7, 0 }, { 0x24, 0x24, 16 }, { 0xA5, 0xA5, 0 } };
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // SQL_Latin1_General_CP1_CI_AS
     static readonly DateTime Base = new DateTime(1900, 1, 1);
     readonly Stream net;
@@ -149,6 +149,8 @@ class Tds
                 W.Write((ushort)(c.Length < 0 ? 0xFFFF : c.Length * 2));
                 W.Write(Collation);
             }
+            else if (c.Type == SqlType.VarBinary)
+                W.Write(new byte[] { 0xA5, 0xFF, 0xFF });
             else if (Fixed(c))
                 W.Write((byte)Types[(int)c.Type, 1]);
             else
@@ -163,9 +165,9 @@ class Tds
         for (int i = 0; i < cols.Count; i++)
         {
             var c = cols[i];
-            if (c.Type == SqlType.NVarChar)
+            if (c.Type == SqlType.NVarChar || c.Type == SqlType.VarBinary)
             {
-                byte[] d = vals[i] == null ? null : Encoding.Unicode.GetBytes((string)vals[i]);
+                byte[] d = vals[i] as byte[] ?? (vals[i] == null ? null : Encoding.Unicode.GetBytes((string)vals[i]));
                 if (c.Length >= 0)
                     W.Write((ushort)(d?.Length ?? 0xFFFF));
                 else
@@ -198,38 +200,42 @@ class Tds
     public static Column ReadType(Buf r)
     {
         int t = r.Byte(), i = 0;
-        while (i < 7 && Types[i, 0] != t && Types[i, 1] != t)
+        while (i < 8 && Types[i, 0] != t && Types[i, 1] != t)
             i++;
-        var c = new Column { Type = (SqlType)i, Nullable = i < 7 && Types[i, 0] == t };
+        var c = new Column { Type = (SqlType)i, Nullable = i < 8 && Types[i, 0] == t };
         if (t == 0xE7 || t == 0xEF || t == 0x63)
         {
             c.Type = SqlType.NVarChar;
             c.Length = t == 0x63 ? -2 : r.U16() == 0xFFFF ? -1 : 0;
             r.P += t == 0x63 ? 9 : 5;
         }
-        else if (i == 7)
+        else if (t == 0xA5)
+            c.Length = r.U16() == 0xFFFF ? -1 : 0;
+        else if (i == 8)
             throw new SqlError(2715, $"The stand-in does not take the TDS data type 0x{t:X2}.");
         else if (c.Nullable)
             r.Byte();
         return c;
     }
 
+    static object Text(Column c, byte[] d) => c.Type == SqlType.VarBinary ? d : Encoding.Unicode.GetString(d);
+
     public static object ReadValue(Buf r, Column c)
     {
         int n;
-        if (c.Type == SqlType.NVarChar && c.Length != -1)
+        if ((c.Type == SqlType.NVarChar || c.Type == SqlType.VarBinary) && c.Length != -1)
         {
             n = c.Length == -2 ? r.I32() : r.U16();
-            return n == 0xFFFF || n == -1 ? null : Encoding.Unicode.GetString(r.Take(n));
+            return n == 0xFFFF || n == -1 ? null : Text(c, r.Take(n));
         }
-        if (c.Type == SqlType.NVarChar)
+        if (c.Type == SqlType.NVarChar || c.Type == SqlType.VarBinary)
         {
             if (r.I64() == -1)   // PLP: total length, chunks, terminator
                 return null;
             var ms = new MemoryStream();
             while ((n = r.I32()) != 0)
                 ms.Write(r.Take(n));
-            return Encoding.Unicode.GetString(ms.ToArray());
+            return Text(c, ms.ToArray());
         }
         n = c.Nullable ? r.Byte() : Types[(int)c.Type, 2];
         return n == 0 ? null : c.Type switch

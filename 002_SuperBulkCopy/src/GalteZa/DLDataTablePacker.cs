@@ -26,7 +26,7 @@ namespace GalteZa
 		readonly Stopwatch _stopwatch = new Stopwatch();
 		private int _percentDone;
 		private string _currentConnectionString;
-		private bool _requestStop;
+		private volatile bool _requestStop;
 		private int _currentErrors;
 		private bool _isRestoreHeaders;
 		private string _stDataRemainder;
@@ -253,8 +253,8 @@ namespace GalteZa
 			Pw.WriteDebug("Stop requested!", "RequestStop", Error);
 		}
 
-		private bool _isInputReadComplete;
-		private bool _isQueueWorkComplete;
+		private volatile bool _isInputReadComplete;
+		private volatile bool _isQueueWorkComplete;
 
 		private ConcurrentQueue<FileQueueBuffer> _writeQueue;
 		public struct FileQueueBuffer
@@ -268,8 +268,7 @@ namespace GalteZa
 		/// </summary>
 		public async Task<bool> SqlToFileAsync()
 		{
-			await Task.Run(() => { return SqlToFile(); });
-			return true;
+			return await Task.Run(() => { return SqlToFile(); });
 		}
 
 		public SQLLibConnectionSettings SqlConnectionSettings;
@@ -312,6 +311,7 @@ namespace GalteZa
 				if (!AreTableTypesValid(sdr, sqllib))
 				{
 					SqlToFileLastMessage = "Invalid Data Types found. \nNote That .Net-based data types such as hierarchyid, geometry or geography are not supported.";
+					sdr.Close();
 					return false;
 				}
 
@@ -431,7 +431,7 @@ namespace GalteZa
 					if (_writeQueue != null)
 					{
 						int counter = 0;
-						while (_writeQueue.Count > 0)
+						while (_writeQueue.Count > 0 && !_requestStop)
 						{
 
 							Thread.Sleep(5);
@@ -451,6 +451,7 @@ namespace GalteZa
 					if (_writeThread != null)
 					{
 						_writeThread.Join();
+						_writeThread = null;
 					}
 				}
 
@@ -542,7 +543,7 @@ namespace GalteZa
 			if (AllowAsyncDataWrite)
 			{
 				long loops = 1;
-				while (_writeQueue.Count * BufferSize > AsyncMaxQueueSize)
+				while (_writeQueue.Count * BufferSize > AsyncMaxQueueSize && !_requestStop)
 				{
 
 					if (loops % 100000000 == 0)
@@ -588,7 +589,6 @@ namespace GalteZa
 			{
 				Pw?.ReportError(e, "", Critical);
 				RequestStop();
-				throw;
 			}
 		}
 
@@ -667,6 +667,7 @@ namespace GalteZa
 
 			//Reset previous data
 			PreviewDataTable = null;
+			_restoreBc = null;
 
 			_currentErrors = 0;
 
@@ -690,12 +691,13 @@ namespace GalteZa
 			{
 				long fileLength = GetGzOriginalFileSize();
 				s.FileSize = GetFileSize();
-				var buffer = new byte[BufferSize];
+				var buffer = new byte[BufferSize + 1]; // room for the byte that completes a character cut by an odd read
 				using (FileStream filestreamCompressed = File.Open(OutputFile, FileMode.Open, FileAccess.Read))
 				{
 					using (GZipStream orig = new GZipStream(filestreamCompressed, CompressionMode.Decompress))
 					{
-						int read = orig.Read(buffer, 0, buffer.Length);
+						int read = orig.Read(buffer, 0, BufferSize);
+						read += read % 2 == 1 ? orig.Read(buffer, read, 1) : 0;
 						bytesRead += read;
 						_percentDone = Convert.ToInt32((bytesRead * 100) / fileLength);
 						if (_percentDone > 100) _percentDone = 100;
@@ -708,7 +710,8 @@ namespace GalteZa
 								var strFile = GetString(buffer, read);
 								HandleCurrentFileStream(strFile, batchNumber, sqllib);
 								batchNumber++;
-								read = orig.Read(buffer, 0, buffer.Length);
+								read = orig.Read(buffer, 0, BufferSize);
+								read += read % 2 == 1 ? orig.Read(buffer, read, 1) : 0;
 								bytesRead += read;
 								_percentDone = Convert.ToInt32((bytesRead * 100) / fileLength);
 								if (_percentDone > 100) _percentDone = 100;
@@ -732,6 +735,28 @@ namespace GalteZa
 					}
 				}
 			}
+			else if (File.Exists(OutputFile))
+			{ //Plain backup: UTF-8 text
+				s.FileSize = GetFileSize();
+				using (StreamReader plain = File.OpenText(OutputFile))
+				{
+					var chars = new char[BufferSize / sizeof(char)];
+					int read;
+					while (!_requestStop && (read = plain.Read(chars, 0, chars.Length)) > 0)
+					{
+						bytesRead = plain.BaseStream.Position;
+						_percentDone = Convert.ToInt32((bytesRead * 100) / s.FileSize);
+						HandleCurrentFileStream(new string(chars, 0, read), batchNumber, sqllib);
+						batchNumber++;
+						if (PreviewMode && bytesRead > PreviewBytes)
+						{
+							_requestStop = true;
+						}
+					}
+
+					_restoreBc?.Close();
+				}
+			}
 
 			s.BytesRead = bytesRead;
 			s.Errors = _currentErrors;
@@ -748,6 +773,7 @@ namespace GalteZa
 				_requestStop = false;
 				success = false;
 			}
+			_requestStop = false;
 
 			_stopwatch.Stop();
 
@@ -1111,7 +1137,7 @@ namespace GalteZa
 				string r = "(";
 				foreach (var item in dr.ItemArray)
 				{
-					r = r + "'" + item.ToString().Replace("'", "''") + "', ";
+					r = r + (item is DBNull ? "NULL, " : "'" + item.ToString().Replace("'", "''") + "', ");
 				}
 				r = r.Remove(r.Length - 2);
 				numberOfTables++;
@@ -1142,6 +1168,11 @@ namespace GalteZa
 				_currentConnectionString = overwriteConnectionString;
 			}
 
+			if (dt.Rows.Count == 0)
+			{
+				return 0;
+			}
+
 			SqlLib sqllib = new SqlLib(Pw.myLogger);
 			sqllib.Settings = SqlConnectionSettings;
 			sqllib.ConnectionString = _currentConnectionString;
@@ -1170,17 +1201,10 @@ namespace GalteZa
 					if (len > 1024) len = 1024;  //Only scan first 1KB
 
 					byte[] buffer = new byte[len];
-					int detections = 0;
+					fs.Read(buffer, 0, buffer.Length);
 
-					foreach (byte t in buffer)
-					{
-						if (t < 16) detections++;
-						if (detections > 10)
-						{
-							res = true;
-							break;
-						}
-					}
+					// The gzip signature: a plain backup is text whose header and delimiters are full of low bytes too
+					res = len > 1 && buffer[0] == 0x1F && buffer[1] == 0x8B;
 					fs.Close();
 				}
 			}
@@ -1342,7 +1366,7 @@ namespace GalteZa
 				{
 					if (dtStructure.Columns[j].DataType.Name == "Byte[]")
 					{
-						tmpRow[j] = StringToByteArray(tmpArrayForStringConversion[j]);
+						tmpRow[j] = tmpArrayForStringConversion[j] == "" && dtStructure.Columns[j].AllowDBNull ? (object)DBNull.Value : StringToByteArray(tmpArrayForStringConversion[j]);
 
 
 					}
@@ -1362,7 +1386,7 @@ namespace GalteZa
 							tmpRow[j] = DateTimeOffset.Parse(tmpArrayForStringConversion[j]);
 						}
 					}
-					else if (dtStructure.Columns[j].DataType.Name == "DateTime" && RestoreForceDateTimePattern)
+					else if (dtStructure.Columns[j].DataType.Name == "DateTime" && RestoreForceDateTimePattern && tmpArrayForStringConversion[j] != "")
 					{ //https://stackoverflow.com/a/25651141 BIG ISSUE HERE!! FORMAT MUST BE PERFECT!
 						tmpRow[j] = DateTime.ParseExact(tmpArrayForStringConversion[j], RestoreForceDateTimePatternDesc, culture);
 					}
@@ -1432,7 +1456,7 @@ namespace GalteZa
 
 			if (!_isRecordArray.ContainsKey(recordNum))
 			{
-				_isRecordArray.Add(recordNum, record[recordNum].GetType().IsArray);
+				_isRecordArray.Add(recordNum, record.GetFieldType(recordNum).IsArray);
 			}
 
 			return _isRecordArray[recordNum];
@@ -1450,7 +1474,7 @@ namespace GalteZa
 
 			if (!__recordFullName.ContainsKey(recordNum))
 			{
-				__recordFullName.Add(recordNum, record[recordNum].GetType().FullName);
+				__recordFullName.Add(recordNum, record.GetFieldType(recordNum).FullName);
 			}
 
 			return __recordFullName[recordNum];
@@ -1461,10 +1485,10 @@ namespace GalteZa
 			string newline = String.Empty;
 			for (int i = 0; i <= visibleFieldCount - 1; i++)
 			{
-				if (!IsRecordArray(record, i))
+				if (!IsRecordArray(record, i) || record.IsDBNull(i))
 				{
 
-					if (RecordFullName(record, i) == "System.DateTime" && AllowUnifiedDateFormat == true)
+					if (RecordFullName(record, i) == "System.DateTime" && AllowUnifiedDateFormat == true && !record.IsDBNull(i))
 					{
 						newline = newline + (Convert.ToDateTime(record[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
 					}
@@ -1497,7 +1521,7 @@ namespace GalteZa
 		{
 			if (hex != null)
 			{
-				return Encoding.ASCII.GetBytes(hex);
+				return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
 			}
 			return null;
 		}

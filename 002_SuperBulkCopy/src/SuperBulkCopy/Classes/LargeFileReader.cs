@@ -50,6 +50,10 @@ namespace SuperBulkCopy.Classes
                 // end and completes it on the next Read, which continues at Offset + BytesRead.
                 var chars = new char[_decoder.GetCharCount(b, 0, BytesRead)];
                 CurrentBuffer = new string(chars, 0, _decoder.GetChars(b, 0, BytesRead, chars, 0));
+                if (Offset < 3) // A byte-order mark (three bytes, maybe over more than one Read) is not part of the first field
+                {
+                    CurrentBuffer = CurrentBuffer.TrimStart('\uFEFF');
+                }
             }
 
             // An empty or missing file leaves FileSize 0 and gives NaN or infinity.
