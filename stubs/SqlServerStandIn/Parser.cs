@@ -334,7 +334,7 @@ class Parser
             "DATETIME" or "DATE" or "DATETIME2" or "SMALLDATETIME" => SqlType.DateTime,
             "NVARCHAR" or "VARCHAR" or "NCHAR" or "CHAR" or "TEXT" or "NTEXT" => SqlType.NVarChar,
             "UNIQUEIDENTIFIER" => SqlType.Guid,
-            "VARBINARY" or "BINARY" or "IMAGE" => SqlType.VarBinary,
+            "VARBINARY" => SqlType.VarBinary,
             _ => throw new SqlError(2715, $"Column '{c.Name}': the stand-in does not know the data type {ty}."),
         };
         c.Length = c.Type != SqlType.NVarChar || ty.EndsWith("TEXT") || len > 4000 ? -1 : len;

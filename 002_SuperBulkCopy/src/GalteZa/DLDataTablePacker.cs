@@ -770,7 +770,6 @@ namespace GalteZa
 			{
 				Pw.WriteDebug("Stop request handled", "FileToSql", Warning);
 				OnOperationAborted();
-				_requestStop = false;
 				success = false;
 			}
 			_requestStop = false;
