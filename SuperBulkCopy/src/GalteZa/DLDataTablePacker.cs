@@ -35,7 +35,7 @@ namespace GalteZa
 		public int TotalDatatableLines;
 		private DLCommonFunctions _cf;
 		private SqlBulkCopy _restoreBc;
-		private int __stringArrayToDataTableFastmaxArraySize;
+		private int _maxArraySize;
 		public StatsStruct Stats { get; private set; }
 
 		/// <summary>Dispose and garbage-collect valuable resources.</summary>
@@ -340,7 +340,7 @@ namespace GalteZa
 				StreamWriter filestreamUncompressed = File.CreateText(fileToOutputTo);
 				var fs = File.Create(filename);
 
-				GZipStream filestiCompressed = new GZipStream(fs, CompressionLevel.Optimal);
+				GZipStream filestreamCompressed = new GZipStream(fs, CompressionLevel.Optimal);
 
 				string firstLine = "{schema}\n" + GetCreateTableSqlStatement(sdr, sqllib) + "{/schema}\n";
 				firstLine = firstLine + "{xmlschema}\n" + GetXmlSchema(sdr) + "\n";
@@ -360,7 +360,7 @@ namespace GalteZa
 				}
 				else
 				{
-					AppendBufferToFile(firstLine, filestiCompressed);
+					AppendBufferToFile(firstLine, filestreamCompressed);
 				}
 
 				OnProgressReport(totalLinesProcessed, _percentDone, s);
@@ -369,7 +369,7 @@ namespace GalteZa
 										 //(because IDataRecord.visibleFieldCount is no longer valid on new query!)
 										 // https://stackoverflow.com/a/53853834
 
-				__recordFullName = null;  
+				_recordFullName = null;  
 
 
 				while (sdr.Read() && !_requestStop)
@@ -396,7 +396,7 @@ namespace GalteZa
 							{
 								FileQueueBuffer fq = new FileQueueBuffer
 								{
-									FileHandle = filestiCompressed,
+									FileHandle = filestreamCompressed,
 									Content = output.ToString()
 								};
 								AddToQueue(fq);
@@ -411,7 +411,7 @@ namespace GalteZa
 							}
 							else
 							{
-								AppendBufferToFile(output.ToString(), filestiCompressed);
+								AppendBufferToFile(output.ToString(), filestreamCompressed);
 							}
 
 						}
@@ -468,12 +468,12 @@ namespace GalteZa
 					}
 					else
 					{
-						AppendBufferToFile(output.ToString(), filestiCompressed);
+						AppendBufferToFile(output.ToString(), filestreamCompressed);
 					}
 
 				}
 
-				filestiCompressed.Close();
+				filestreamCompressed.Close();
 				filestreamUncompressed.Close();
 				fs.Close();
 
@@ -562,7 +562,7 @@ namespace GalteZa
 
 		}
 
-		private void __emptyWriteQueue()
+		private void EmptyWriteQueue()
 		{
 			if (_writeQueue == null) return;
 			while (_writeQueue.Count > 0)
@@ -581,9 +581,9 @@ namespace GalteZa
 			{
 				while (!_isInputReadComplete || !_isQueueWorkComplete)
 				{
-					__emptyWriteQueue();
+					EmptyWriteQueue();
 				}
-				__emptyWriteQueue();
+				EmptyWriteQueue();
 			}
 			catch (Exception e)
 			{
@@ -800,8 +800,8 @@ namespace GalteZa
 			if (_isRestoreHeaders)
 			{
 				string buffer = st;
-				int lastPos = 0;
-				int endPos2 = 0;
+				int xmlSchemaStart = 0;
+				int endPos = 0;
 				int schemaStart = 0;
 				string schemaSql;
 				string schemaXml;
@@ -851,27 +851,27 @@ namespace GalteZa
 				}
 
 				schemaStart = (buffer.IndexOf("{schema}"));
-				endPos2 = buffer.IndexOf("{/schema}");
+				endPos = buffer.IndexOf("{/schema}");
 
-				if (endPos2 == -1)
+				if (endPos == -1)
 				{
-					endPos2 = buffer.IndexOf("{xmlschema}");
+					endPos = buffer.IndexOf("{xmlschema}");
 				}
-				schemaSql = buffer.Substring(schemaStart, endPos2 - schemaStart).Replace("{schema}", "");
+				schemaSql = buffer.Substring(schemaStart, endPos - schemaStart).Replace("{schema}", "");
 
 				RestoreSchemaPreview = schemaSql;
 
 				schemaXml = "";
-				lastPos = buffer.IndexOf("{xmlschema}");
+				xmlSchemaStart = buffer.IndexOf("{xmlschema}");
 
-				if (lastPos > 0)
+				if (xmlSchemaStart > 0)
 				{
-					endPos2 = buffer.IndexOf("{/xmlschema}");
-					if (endPos2 == -1)
+					endPos = buffer.IndexOf("{/xmlschema}");
+					if (endPos == -1)
 					{
-						endPos2 = buffer.IndexOf("{delimiters}");
+						endPos = buffer.IndexOf("{delimiters}");
 					}
-					schemaXml = buffer.Substring(lastPos, endPos2 - lastPos).Replace("{xmlschema}", "");
+					schemaXml = buffer.Substring(xmlSchemaStart, endPos - xmlSchemaStart).Replace("{xmlschema}", "");
 				}
 
 				//Add primary key identity (which is absent at backup time!)
@@ -1219,10 +1219,10 @@ namespace GalteZa
 		public static bool AreTableTypesValid(SqlDataReader reader, SqlLib sqllib)
 		{
 			List<string> res = GetDataTableColumnTypes(reader, sqllib);
-			List<string> blacklisted = res.ConvertAll(d => d.ToLower()); //Convert all to lower
+			List<string> lowerCaseTypes = res.ConvertAll(d => d.ToLower()); //Convert all to lower
 			List<string> bannedNames = new List<string>() { "hierarchyid", "geometry", "geography" };
 
-			if (blacklisted.Any(bannedNames.Contains))
+			if (lowerCaseTypes.Any(bannedNames.Contains))
 			{
 				return false;
 			}
@@ -1265,10 +1265,10 @@ namespace GalteZa
 			return bytes;
 		}
 
-		private static string GetString(Array bytes, int Length)
+		private static string GetString(Array bytes, int length)
 		{
-			char[] chars = new char[Length / sizeof(char)];
-			Buffer.BlockCopy(bytes, 0, chars, 0, Length);
+			char[] chars = new char[length / sizeof(char)];
+			Buffer.BlockCopy(bytes, 0, chars, 0, length);
 			return new string(chars);
 		}
 
@@ -1296,16 +1296,16 @@ namespace GalteZa
 			myTable.Rows.Clear();
 			int errors = 0;
 
-			if (__stringArrayToDataTableFastmaxArraySize == 0)
+			if (_maxArraySize == 0)
 			{
-				__stringArrayToDataTableFastmaxArraySize = dtStructure.Columns.Count;
+				_maxArraySize = dtStructure.Columns.Count;
 			}
 			for (int i = 0; i < stringArray.Count; i++)
 			{
 				string[] tmpArray = stringArray[i];
-				if (adjustArrayToFirstLine && tmpArray.Length > __stringArrayToDataTableFastmaxArraySize)
+				if (adjustArrayToFirstLine && tmpArray.Length > _maxArraySize)
 				{
-					Array.Resize(ref tmpArray, __stringArrayToDataTableFastmaxArraySize);
+					Array.Resize(ref tmpArray, _maxArraySize);
 				}
 
 
@@ -1434,13 +1434,13 @@ namespace GalteZa
 		/// <summary>
 		/// Append text to an existing file
 		/// </summary>
-		/// <param name="buffer">Buffer to append at the end of the FileStream</param>
-		/// /// <param name="sw">File handle to FileStream</param>
-		private int AppendBufferToFile(string buffer, GZipStream sw)
+		/// <param name="buffer">Buffer to append at the end of the GZipStream</param>
+		/// <param name="gz">GZipStream handle to the file</param>
+		private int AppendBufferToFile(string buffer, GZipStream gz)
 		{
 			var b = GetBytes(buffer);
-			sw.Write(b, 0, b.Length);
-			sw.Flush();
+			gz.Write(b, 0, b.Length);
+			gz.Flush();
 			return b.Length;
 		}
 
@@ -1461,22 +1461,22 @@ namespace GalteZa
 			return _isRecordArray[recordNum];
 		}
 
-		private Dictionary<int, string> __recordFullName;
+		private Dictionary<int, string> _recordFullName;
 
 		private string RecordFullName(IDataRecord record, int recordNum)
 		{
-			if (__recordFullName == null)
+			if (_recordFullName == null)
 			{
 
-				__recordFullName = new Dictionary<int, string>();
+				_recordFullName = new Dictionary<int, string>();
 			}
 
-			if (!__recordFullName.ContainsKey(recordNum))
+			if (!_recordFullName.ContainsKey(recordNum))
 			{
-				__recordFullName.Add(recordNum, record.GetFieldType(recordNum).FullName);
+				_recordFullName.Add(recordNum, record.GetFieldType(recordNum).FullName);
 			}
 
-			return __recordFullName[recordNum];
+			return _recordFullName[recordNum];
 		}
 
 		private string LineToStringBuffer(IDataRecord record, int visibleFieldCount)
