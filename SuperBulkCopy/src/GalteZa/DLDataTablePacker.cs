@@ -323,8 +323,7 @@ namespace GalteZa
 				_percentDone = -1;
 
 				string filename, fileToOutputTo;
-				Random r =new Random();
-				var rand = r.Next(1000, 9999).ToString();
+				var rand = new Random().Next(1000, 9999).ToString();
 
 				if (!Compress)
 				{
@@ -836,8 +835,7 @@ namespace GalteZa
 				{
 					try
 					{
-						string toDelimiterParse;
-						toDelimiterParse = buffer.Substring(delimitersStart, delimitersEnd - delimitersStart);
+						string toDelimiterParse = buffer.Substring(delimitersStart, delimitersEnd - delimitersStart);
 						var delimitersParsed = toDelimiterParse.IndexOf("r:");
 						ColDelimiter = toDelimiterParse.Substring(2, delimitersParsed - 2);
 						RowDelimiter = toDelimiterParse.Substring(delimitersParsed + 2, toDelimiterParse.Length - (delimitersParsed + 2));
@@ -1120,11 +1118,9 @@ namespace GalteZa
 			string sql = "INSERT INTO " + dt.TableName + " (";
 			string secondRow = "";
 
-			int numberOfTables = 0;
 			foreach (DataColumn c in dt.Columns)
 			{
-				char doublequote = '\"';
-				sql = sql + $"{doublequote}{c.ColumnName.Replace("\"", "\"\"")}{doublequote}, ";
+				sql = sql + $"\"{c.ColumnName.Replace("\"", "\"\"")}\", ";
 			}
 
 			sql = sql.Remove(sql.Length - 2);
@@ -1139,7 +1135,6 @@ namespace GalteZa
 					r = r + (item is DBNull ? "NULL, " : "'" + item.ToString().Replace("'", "''") + "', ");
 				}
 				r = r.Remove(r.Length - 2);
-				numberOfTables++;
 				r = r + "), ";
 				secondRow = secondRow + r;
 			}
@@ -1174,7 +1169,6 @@ namespace GalteZa
 
 			SqlLib sqllib = new SqlLib(Pw.myLogger);
 			sqllib.Settings = SqlConnectionSettings;
-			sqllib.ConnectionString = _currentConnectionString;
 			sqllib.ConnectionString = _currentConnectionString;
 			string sql = GenerateInsertStatementFromDataTable(dt);
 
@@ -1254,8 +1248,7 @@ namespace GalteZa
 		{
 			StringWriter sw = new StringWriter();
 			reader.GetSchemaTable().WriteXml(sw, XmlWriteMode.WriteSchema);
-			var x = sw.ToString();
-			return x;
+			return sw.ToString();
 		}
 
 		private static byte[] GetBytes(string str)
@@ -1273,7 +1266,7 @@ namespace GalteZa
 		}
 
 		/// <summary>
-		/// Cmn :	Convert a string to a DataTable - THIS PART IS OPTIONAL
+		/// Convert a list of string arrays to a DataTable
 		/// </summary>
 		/// <param name="stringArray">Numerically indexed bi-dimensional array</param>
 		/// <param name="dtStructure">The columns in this datatable should reflect the array we pass in. Defined by using StringGetColumnsToDataTable</param>
@@ -1289,8 +1282,6 @@ namespace GalteZa
 				TableName = dtStructure.TableName,
 				LastAction = "StringArrayToDataTableFast"
 			};
-
-			CultureInfo culture = CultureInfo.InvariantCulture;
 
 			DataTable myTable = dtStructure.Clone();
 			myTable.Rows.Clear();
@@ -1336,7 +1327,7 @@ namespace GalteZa
 
 
 		/// <summary>
-		///  WHY:	Convert a string to a DataTable - THIS PART IS OPTIONAL
+		/// Convert a string to a DataTable
 		/// </summary>
 		/// <param name="st">Raw string</param>
 		/// <param name="dtStructure">The columns in this datatable should reflect the array we pass in</param>
@@ -1487,7 +1478,7 @@ namespace GalteZa
 				if (!IsRecordArray(record, i) || record.IsDBNull(i))
 				{
 
-					if (RecordFullName(record, i) == "System.DateTime" && AllowUnifiedDateFormat == true && !record.IsDBNull(i))
+					if (RecordFullName(record, i) == "System.DateTime" && AllowUnifiedDateFormat && !record.IsDBNull(i))
 					{
 						newline = newline + (Convert.ToDateTime(record[i]).ToString("yyyy/MM/dd HH:mm:ss.fff"));
 					}
@@ -1498,10 +1489,7 @@ namespace GalteZa
 				}
 				else
 				{
-					string value = BitConverter.ToString((Byte[])record[i]).Replace("-", string.Empty);
-
-
-					newline = newline + value;
+					newline = newline + BitConverter.ToString((Byte[])record[i]).Replace("-", string.Empty);
 				}
 
 				if (i < visibleFieldCount - 1)
