@@ -7,7 +7,7 @@ namespace sbcp
 	{
 		static void Main(string[] args) {
 			// The constructor runs the whole program, so the instance is never used afterwards.
-			var c = new SbcpConsoleCore(args);
+			new SbcpConsoleCore(args);
 		}
 	}
 }

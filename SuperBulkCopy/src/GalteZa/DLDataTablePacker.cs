@@ -389,7 +389,7 @@ namespace GalteZa
 						}
 						else
 						{
-							s.BytesRead += output.Length * 2;
+							s.BytesRead += output.Length * sizeof(char);
 
 							if (AllowAsyncDataWrite)
 							{

@@ -38,7 +38,7 @@ namespace sbcp.Classes
 			DoProcess();
 			// The pause also happens after a caught processing error.
 			if (core.PauseAtTheEnd) {
-				var _ = Console.ReadLine();
+				Console.ReadLine();
 			}
 		}
 

@@ -328,8 +328,7 @@ namespace SuperBulkCopy.Classes
         /// </summary>
         public void LoadArguments(int level = 0)
         {
-            var argSwitch = "";
-            argSwitch = "/ConfigFile:";
+            var argSwitch = "/ConfigFile:";
 
             foreach (var arg in Args)
             {

@@ -14,27 +14,27 @@ namespace SuperBulkCopy.Classes
             // When no type from below can be determined, take string
             TypeCode typeCode = TypeCode.String;
 
-            if (int.TryParse(value, out var fieldValue))
+            if (int.TryParse(value, out _))
             {
                 typeCode = TypeCode.Int32;
             }
-            else if (long.TryParse(value, out var longFieldValue))
+            else if (long.TryParse(value, out _))
             {
                 typeCode = TypeCode.Int64;
             }
-            else if (double.TryParse(value, out var doubleFieldValue))
+            else if (double.TryParse(value, out _))
             {
                 typeCode = TypeCode.Double;
             }
-            else if (bool.TryParse(value, out var boolFieldValue))
+            else if (bool.TryParse(value, out _))
             {
                 typeCode = TypeCode.Boolean;
             }
-            else if (DateTime.TryParse(value, out var dateTimeFieldValue))
+            else if (DateTime.TryParse(value, out _))
             {
                 typeCode = TypeCode.DateTime;
             }
-            else if (Guid.TryParse(value, out var guidFieldValue))
+            else if (Guid.TryParse(value, out _))
                 typeCode = TypeCode.String;
             return typeCode;
         }
@@ -48,27 +48,27 @@ namespace SuperBulkCopy.Classes
             // When no type from below can be determined, take string
             SqlDbType sqlDbType = SqlDbType.NVarChar;
 
-            if (int.TryParse(value, out var fieldValue))
+            if (int.TryParse(value, out _))
             {
                 sqlDbType = SqlDbType.Int;
             }
-            else if (long.TryParse(value, out var longFieldValue))
+            else if (long.TryParse(value, out _))
             {
                 sqlDbType = SqlDbType.BigInt;
             }
-            else if (double.TryParse(value, out var doubleFieldValue))
+            else if (double.TryParse(value, out _))
             {
                 sqlDbType = SqlDbType.Float;
             }
-            else if (bool.TryParse(value, out var boolFieldValue))
+            else if (bool.TryParse(value, out _))
             {
                 sqlDbType = SqlDbType.Bit;
             }
-            else if (DateTime.TryParse(value, out var dateTimeFieldValue))
+            else if (DateTime.TryParse(value, out _))
             {
                 sqlDbType = SqlDbType.DateTime;
             }
-            else if (Guid.TryParse(value, out var guidFieldValue))
+            else if (Guid.TryParse(value, out _))
                 sqlDbType = SqlDbType.UniqueIdentifier;
             return sqlDbType;
         }
